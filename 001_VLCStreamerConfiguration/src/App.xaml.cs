@@ -41,7 +41,7 @@ namespace VLC_Streamer_Configuration
             if (!IsFrameworkInstalled())
             {
                 var result =
-                    MessageBox.Show(
+                    System.Windows.MessageBox.Show(
                                     VersionHelper.AppName + " requires .NET 4.6.0 or higher to function properly. Click OK to download the .NET installer, and run it after the download completes. Make sure you have at least 2 Gb free space on your C: drive before running the .NET installer.",
                                     VersionHelper.AppName, MessageBoxButton.OKCancel);
                 if (result == MessageBoxResult.OK)

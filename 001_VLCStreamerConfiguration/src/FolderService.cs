@@ -33,7 +33,7 @@ namespace VLC_Streamer_Configuration
             catch
             {
                 FolderChecks[folder] = reason =
-                    InvalidWorkingFolderType.permissions;
+                    InvalidWorkingFolderType.access_denied;
                 return false;
             }
             // Later checks overwrite earlier ones, so only the last matching reason is kept, e.g.

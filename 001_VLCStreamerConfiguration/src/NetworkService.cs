@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using Hobbyist_Core;
 using VLC_Streamer_Core;
 using VLC_Streamer_Configuration;
 

@@ -8,6 +8,7 @@ using Hobbyist_Core;
 using Newtonsoft.Json;
 using VLC_Streamer_Configuration.Models;
 using VLC_Streamer_Configuration.SettingsService;
+using VLC_Streamer_Core;
 
 namespace VLC_Streamer_Configuration
 {

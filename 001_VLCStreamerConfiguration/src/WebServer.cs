@@ -14,6 +14,7 @@ using Hobbyist_Core;
 using Newtonsoft.Json;
 using VLC_Streamer_Configuration.SettingsService;
 using VLC_Streamer_Configuration.Security;
+using VLC_Streamer_Core;
 using Timer = System.Timers.Timer;
 
 namespace VLC_Streamer_Configuration

@@ -32,7 +32,7 @@ namespace VLC_Streamer_Configuration
             // Both ends are accepted, so 0.5 and 4 are valid.
             if (portNumber < 0.5 || portNumber > 4)
             {
-                MetroMessageBoxDispatcher.Instance.Show("Please enter conversion speed between 0.5 and 4.", "VLC Streamer", MessageBoxMetro.MessageBoxType.Ok, this);
+                MetroMessageBoxDispatcher.Instance.Show("Please enter conversion speed between 0.5 and 4.", "VLC Streamer", MessageBoxMetro.MessageBoxType.OK, this);
                 return;
             }
             // The owner's slider works in percent, so 1.5 shows as 150.

@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using static Hobbyist_Core.MessageBoxMetro;
 
 namespace Hobbyist_Core {
     public partial class MessageBox {
@@ -8,7 +9,8 @@ namespace Hobbyist_Core {
             textMessage.Text = message;
             Title = title;
 
-            // The markup shows all three buttons; each type collapses the unused ones.
+            // The markup shows OK, Yes and No; each type collapses the unused ones, and only
+            // YesNoCancel shows the Cancel button that the markup collapses.
             switch (type) {
                 case MessageBoxType.OK:
                     btnYes.Visibility = btnNo.Visibility = Visibility.Collapsed;
@@ -19,6 +21,11 @@ namespace Hobbyist_Core {
                     btnYes.Visibility = btnNo.Visibility = Visibility.Visible;
                     btnOK.Visibility = Visibility.Collapsed;
                     break;
+
+                case MessageBoxType.YesNoCancel:
+                    btnYes.Visibility = btnNo.Visibility = btnCancel.Visibility = Visibility.Visible;
+                    btnOK.Visibility = Visibility.Collapsed;
+                    break;
             }
         }
 
@@ -26,17 +33,17 @@ namespace Hobbyist_Core {
         /// Set before Close, since closing ends ShowDialog and the caller then reads it.
         /// </summary>
         private void BtnYesClick(object sender, RoutedEventArgs e) {
-            MessageBoxDispatcher.Instance.Answer = MessageBoxAnswer.Yes;
+            MetroMessageBoxDispatcher.Instance.Answer = MessageBoxAnswer.Yes;
             Close();
         }
 
         private void BtnNoClick(object sender, RoutedEventArgs e) {
-            MessageBoxDispatcher.Instance.Answer = MessageBoxAnswer.No;
+            MetroMessageBoxDispatcher.Instance.Answer = MessageBoxAnswer.No;
             Close();
         }
 
         /// <summary>
-        /// Sets no answer, so Show returns Other, as when the window is closed.
+        /// OK and Cancel set no answer, so Show returns Other, as when the window is closed.
         /// </summary>
         private void BtnOKClick(object sender, RoutedEventArgs e) {
             Close();

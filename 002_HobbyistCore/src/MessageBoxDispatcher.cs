@@ -1,20 +1,23 @@
 using System.Windows;
+using static Hobbyist_Core.MessageBoxMetro;
 
 namespace Hobbyist_Core {
-    public enum MessageBoxType { OK, YesNo }
-    public enum MessageBoxAnswer { Yes, No, Other }
+    public static class MessageBoxMetro {
+        public enum MessageBoxType { OK, YesNo, YesNoCancel }
+        public enum MessageBoxAnswer { Yes, No, Other }
+    }
 
-    public class MessageBoxDispatcher {
+    public class MetroMessageBoxDispatcher {
         public MessageBoxAnswer Answer;
-        private static MessageBoxDispatcher _instance;
+        private static MetroMessageBoxDispatcher _instance;
 
-        private MessageBoxDispatcher() {}
+        private MetroMessageBoxDispatcher() {}
 
-        public static MessageBoxDispatcher Instance {
-            get { return _instance ?? (_instance = new MessageBoxDispatcher()); }
+        public static MetroMessageBoxDispatcher Instance {
+            get { return _instance ?? (_instance = new MetroMessageBoxDispatcher()); }
         }
 
-        public MessageBoxAnswer Show(string title, string message, MessageBoxType type, Window callerWindow) {
+        public MessageBoxAnswer Show(string message, string title, MessageBoxType type, Window callerWindow) {
             // Reset on every call because the singleton keeps the last answer; OK or closing the
             // window would otherwise return it.
             Answer = MessageBoxAnswer.Other;

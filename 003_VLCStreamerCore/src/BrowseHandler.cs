@@ -7,30 +7,11 @@ using System.Runtime.InteropServices;
 using System.Text;
 using Hobbyist_Core;
 using Microsoft.WindowsAPICodePack.Shell;
-using VLC_Streamer_Core.SettingsService;
+using VLC_Streamer_Configuration;
+using VLC_Streamer_Configuration.SettingsService;
 
 namespace VLC_Streamer_Core
 {
-    public struct BrowseEntry
-    {
-        public BrowseEntry(string _name, string _path, FileType _type)
-        {
-            name = _name.Replace("\\", "/");
-            type = _type;
-            path = _path.Replace("\\", "/");
-        }
-
-        [System.Xml.Serialization.XmlAttribute("name")]
-        public string name;
-
-        [System.Xml.Serialization.XmlAttribute("path")]
-        public string path;
-
-        [Newtonsoft.Json.JsonConverter(typeof(Newtonsoft.Json.Converters.StringEnumConverter))]
-        [System.Xml.Serialization.XmlAttribute("FileType")]
-        public FileType type;
-    }
-
     public struct GetPathEntry
     {
         [System.Xml.Serialization.XmlAttribute("root")]
@@ -305,7 +286,7 @@ namespace VLC_Streamer_Core
 
             if (directory.Equals("/"))
             {
-                FileService.FillRootItems(ref result.files);
+                VLC_Streamer_Configuration.FileService.FillRootItems(ref result.files);
             }
             else
             {

@@ -5,7 +5,9 @@ using System.Web;
 
 using Hobbyist_Core;
 using Microsoft.WindowsAPICodePack.Shell;
-using VLC_Streamer_Core.SettingsService;
+using VLC_Streamer_Configuration;
+using VLC_Streamer_Configuration.Models;
+using VLC_Streamer_Configuration.SettingsService;
 
 namespace VLC_Streamer_Core
 {
@@ -90,7 +92,7 @@ namespace VLC_Streamer_Core
             {
                 var name = Uri.UnescapeDataString(CommandParser.GetParam(cmd, DeleteToken));
                 var id = Uri.UnescapeDataString(CommandParser.GetParam(cmd, DeleteByIdToken));
-                res = ResponseHandler.GetResponse(MovieHandler.Delete(name,id), format);
+                res = ResponseHandler.GetResponse(MainWindowModel.Instance.Delete(name,id), format);
             }
             #endregion Delete
             #region Movies
@@ -98,7 +100,7 @@ namespace VLC_Streamer_Core
             {
                 try
                 {
-                    res = ResponseHandler.GetResponse(MovieHandler.GetMovies(), format);
+                    res = ResponseHandler.GetResponse(MovieListThread.GetMovies(), format);
                 }
                 catch (Exception e)
                 {
@@ -112,14 +114,14 @@ namespace VLC_Streamer_Core
             else if (cmd.Contains("command=info"))
             {
                 var paramsDic = ParamsHelper.ParseParams(cmd);
-                res = ResponseHandler.GetResponse(MovieHandler.Info(paramsDic), format);
+                res = ResponseHandler.GetResponse(MainWindowModel.Info(paramsDic), format);
             }
             #endregion Information
             #region Modify
             else if (cmd.Contains("command=modify"))
             {
                 var paramsDic = ParamsHelper.ParseParams(cmd);
-                res = ResponseHandler.GetResponse(MovieHandler.Modify(paramsDic), format);
+                res = ResponseHandler.GetResponse(MainWindowModel.Modify(paramsDic), format);
             }
             #endregion Modify
             #region Create
@@ -128,7 +130,7 @@ namespace VLC_Streamer_Core
                 var paramsDic = ParamsHelper.ParseParams(cmd);
                 try
                 {
-                    res = ResponseHandler.GetResponse(MovieHandler.Create2(paramsDic), format);
+                    res = ResponseHandler.GetResponse(MainWindowModel.Instance.Create2(paramsDic), format);
                 }
                 catch (Exception e)
                 {
@@ -140,7 +142,7 @@ namespace VLC_Streamer_Core
                 var paramsDic = ParamsHelper.ParseParams(cmd);
                 try
                 {
-                    res = ResponseHandler.GetResponse(MovieHandler.Create(paramsDic, false, false, false, false), format);
+                    res = ResponseHandler.GetResponse(MainWindowModel.Instance.Create(paramsDic, false, false, false, false), format);
                 }
                 catch (Exception e)
                 {

@@ -1,4 +1,5 @@
-using VLC_Streamer_Core.SettingsService;
+using VLC_Streamer_Configuration;
+using VLC_Streamer_Configuration.SettingsService;
 
 namespace VLC_Streamer_Core
 {

@@ -4,7 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
-using VLC_Streamer_Core.SettingsService;
+using VLC_Streamer_Configuration;
+using VLC_Streamer_Configuration.SettingsService;
 
 using Microsoft.WindowsAPICodePack.Shell;
 

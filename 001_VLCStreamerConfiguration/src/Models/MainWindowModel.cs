@@ -982,10 +982,7 @@ namespace VLC_Streamer_Configuration.Models
 
         public static void CheckMovieStatus(string MoviePath, string serverid, string movieName, string FileType)
         {
-            if (movieSegmentCount.ContainsKey(MoviePath))
-            {
-                movieSegmentCount[MoviePath] = 0;
-            }
+            movieSegmentCount[serverid] = 0;
             new Thread(() =>
             {
                 while (true)
@@ -1021,11 +1018,13 @@ namespace VLC_Streamer_Configuration.Models
                         {
                             data = textReader.ReadToEnd();
                         }
-                        if (new Regex("stream-").Matches(data).Count == movieSegmentCount[serverid])
+                        var segments = new Regex("stream-").Matches(data).Count;
+                        if (segments == movieSegmentCount[serverid])
                         {
                             KillConversionProcess(serverid);
                             break;
                         }
+                        movieSegmentCount[serverid] = segments;
                     }
                     catch { }
                 }

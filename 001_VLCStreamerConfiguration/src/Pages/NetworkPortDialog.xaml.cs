@@ -54,7 +54,7 @@ namespace VLC_Streamer_Configuration.Pages
 
             if (!success)
             {
-                MetroMessageBoxDispatcher.Instance.Show(VersionHelper.AppName + " was unable to start its Http server.\nThe most likely problem is that you have chosen a port which is already in use.\nYou can change the port in the settings.", VersionHelper.AppName, MessageBoxMetro.MessageBoxType.Yesno , window);
+                MetroMessageBoxDispatcher.Instance.Show(VersionHelper.AppName + " was unable to start its Http server.\nThe most likely problem is that you have chosen a port which is already in use.\nYou can change the port in the settings.", VersionHelper.AppName, MessageBoxMetro.MessageBoxType.YesNo , window);
             }
         }
 
@@ -72,7 +72,7 @@ namespace VLC_Streamer_Configuration.Pages
             }
             catch
             {
-                MetroMessageBoxDispatcher.Instance.Show("Please enter a valid port number, from 1 to 65535.", VersionHelper.AppName, MessageBoxMetro.MessageBoxType.Yesno, this);
+                MetroMessageBoxDispatcher.Instance.Show("Please enter a valid port number, from 1 to 65535.", VersionHelper.AppName, MessageBoxMetro.MessageBoxType.YesNo, this);
                 return;
             }
 

@@ -6,6 +6,13 @@ using System.Runtime.InteropServices;
 namespace Microsoft.Shell
 {
     /// <summary>
+    /// Window message ids; the handler delegate only passes them on.
+    /// </summary>
+    public enum WM : uint
+    {
+    }
+
+    /// <summary>
     /// Skips the runtime security stack walk on each call into these native functions.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]

@@ -1,0 +1,6 @@
+namespace VLC_Streamer_Configuration.Security
+{
+    public class AuthenticationService
+    {
+    }
+}

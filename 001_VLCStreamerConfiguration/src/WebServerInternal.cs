@@ -1,0 +1,6 @@
+namespace VLC_Streamer_Configuration
+{
+    public class WebServerInternal
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Hobbyist_Core
+{
+    public class CryptoRandom
+    {
+        public CryptoRandom(bool b) { }
+    }
+}

@@ -1,0 +1,6 @@
+namespace Hobbyist_Core
+{
+    public class Share
+    {
+    }
+}

@@ -1,0 +1,4 @@
+namespace AppLimit.NetSparkle
+{
+    public class Sparkle { public Sparkle(string appcastUrl) { } }
+}

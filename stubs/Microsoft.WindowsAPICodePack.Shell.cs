@@ -1,0 +1,4 @@
+namespace Microsoft.WindowsAPICodePack.Shell
+{
+    public class ShellLibrary { }
+}

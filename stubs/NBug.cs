@@ -1,0 +1,9 @@
+namespace NBug
+{
+    public static class Settings { }
+}
+
+namespace NBug.Enums
+{
+    public enum StoragePath { UserDocuments }
+}

@@ -1,0 +1,4 @@
+namespace Ookii.Dialogs.Wpf
+{
+    public class VistaFolderBrowserDialog { }
+}

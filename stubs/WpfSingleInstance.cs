@@ -1,0 +1,4 @@
+namespace WpfSingleInstanceByEventWaitHandle
+{
+    public static class WpfSingleInstance { }
+}
