@@ -56,7 +56,11 @@ namespace VLC_Streamer_Configuration
             RenderOptions.ProcessRenderMode = System.Windows.Interop.RenderMode.SoftwareOnly;
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
-            WpfSingleInstanceByEventWaitHandle.WpfSingleInstance.Make();
+            // A copy started by this program itself (the elevated relaunch, the corrupted-settings
+            // restart) passes "ignoreinstance", because the old process still runs at that moment.
+            IgnoreSingleInstance = e.Args.Contains("ignoreinstance");
+            if (!IgnoreSingleInstance)
+                WpfSingleInstanceByEventWaitHandle.WpfSingleInstance.Make();
 
             AppDomain.CurrentDomain.UnhandledException += UnhandledException;
             NBug.Settings.StoragePath = StoragePath.UserDocuments;

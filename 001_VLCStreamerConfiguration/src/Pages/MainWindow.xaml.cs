@@ -155,8 +155,11 @@ namespace VLC_Streamer_Configuration.Pages
 
                 listViewQueue.SelectionMode = SelectionMode.Extended;
 
-                // The CPU watcher starts only after the settings passed the corruption check.
+                // The CPU, import and network watchers start only after the settings passed the
+                // corruption check.
                 StartCpuWatcherThread();
+                StartImportThread();
+                StartNetworkWatcherThread();
 
                 _dataContext.Model.GetExistingMovies();
                 // Subscribe first, then update once by hand so the list is filled now and not at
@@ -1746,7 +1749,7 @@ namespace VLC_Streamer_Configuration.Pages
                                             // is taken to mean the drive was removed, so the
                                             // export is switched off. break only leaves the
                                             // current pass.
-                                            if (e is FileNotFoundException)
+                                            if (e is System.IO.FileNotFoundException)
                                             {
                                                 if (e.Message.Contains(ApplicationSettings.Instance.ExportDrive))
                                                 {
