@@ -96,7 +96,7 @@ namespace VLC_Streamer_Core
 
         public static string GetFolderPath(SpecialFolderType spfolder)
         {
-            StringBuilder path = new StringBuilder();
+            StringBuilder path = new StringBuilder(260); // MAX_PATH
 
             SHGetFolderPath(IntPtr.Zero, (int)spfolder, IntPtr.Zero, 1, path);
 

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using VLC_Streamer_Configuration;
@@ -280,6 +281,22 @@ namespace VLCStreamer.Tests
             Assert.Equal("Ready to play now (Processed: 17%)", half.readableStatus);
             Assert.Equal("complete", Movie("Done").status);
             Assert.True(File.Exists(Path.Combine(done, "complete.txt")));
+        }
+
+        [Fact]
+        public void MissingFileIsListedAsNotProcessedUnderTheNameCreateGives()
+        {
+            // Create's "Couldn't find file" answer lists the movie through this method, which
+            // AddCurrentSessionMovie hands to the UI thread (WPF, not under Mono).
+            var addMovie = typeof(MainWindowModel).GetMethod("AddCurrentSessionMovieInternal", BindingFlags.Instance | BindingFlags.NonPublic);
+            var list = MainWindowModel.Instance.MovieList;
+            list.Add(new MovieTypes.MoviesWithProcessInfo("Listed", "Listed", ".mkv", "", "Complete", null, "", "", "id-Listed"));
+
+            addMovie.Invoke(MainWindowModel.Instance,
+                new object[] { "Missing", ".mkv", "", new Dictionary<string, string>(), "not processed", null, "", false, "" });
+
+            Assert.Equal("Not Processed", list.Single(m => m.DisplayName == "Missing").Status);
+            list.RemoveAll(m => m.DisplayName == "Missing" || m.DisplayName == "Listed");
         }
 
         [Fact]

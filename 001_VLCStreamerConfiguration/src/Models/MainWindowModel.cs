@@ -401,7 +401,7 @@ namespace VLC_Streamer_Configuration.Models
             }
             else
             {
-                if (!retainFileName)
+                if (!retainFileName && folder != "")
                 {
                     movieName = Path.GetFileName(folder);
                 }
