@@ -13,7 +13,7 @@ namespace Hobbyist_Core
 
         /// <summary>
         /// Allows the program in; true when a rule already does, or one was added. Adding needs
-        /// administrator rights, so false usually means the program isn't elevated.
+        /// administrator rights: false means access was denied; other failures throw.
         /// </summary>
         public static bool Allow(string exePath, string name)
         {
@@ -38,7 +38,7 @@ namespace Hobbyist_Core
                 policy.Rules.Add(rule);
                 return true;
             }
-            catch
+            catch (UnauthorizedAccessException)
             {
                 return false;
             }

@@ -9,7 +9,16 @@ namespace MahApps.Metro.Controls
     {
     }
 
-    public class ProgressRing : Control
+    /// <summary>
+    /// A small indeterminate progress bar in place of the spinning ring.
+    /// </summary>
+    public class ProgressRing : ProgressBar
     {
+        public ProgressRing()
+        {
+            IsIndeterminate = true;
+            Width = 40;
+            Height = 10;
+        }
     }
 }

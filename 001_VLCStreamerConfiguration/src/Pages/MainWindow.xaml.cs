@@ -358,6 +358,7 @@ namespace VLC_Streamer_Configuration.Pages
             // because this process is still running when the new one starts.
             Process.Start(ApplicationSettings.GetApplicationExePath(), "ignoreinstance");
             Application.Current.Shutdown();
+            Instance.Exit();
         }
 
         private void LogAppStartup()
@@ -1626,6 +1627,11 @@ namespace VLC_Streamer_Configuration.Pages
             Window dialog = new DriveSelectDialog();
             dialog.Owner = this;
             dialog.ShowDialog();
+            // Cancelled: no drive, so nothing is created or started.
+            if (String.IsNullOrEmpty(DriveSelectDialog.SelectedDrive))
+            {
+                return;
+            }
 
             // SelectedDrive is joined with no separator, so it has to end with a backslash. For
             // example, "E:\" gives "E:\TransferMovies".
@@ -1877,6 +1883,8 @@ namespace VLC_Streamer_Configuration.Pages
                         NetworkInterface[] networkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
                         foreach (NetworkInterface networkInterface in networkInterfaces)
                         {
+                            if (!networkInterface.Supports(NetworkInterfaceComponent.IPv4))
+                                continue;
                             isDhcpEnabled = networkInterface.GetIPProperties().GetIPv4Properties().IsDhcpEnabled;
                             if (isDhcpEnabled)
                                 break;
