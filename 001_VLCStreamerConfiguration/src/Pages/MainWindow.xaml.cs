@@ -1649,12 +1649,9 @@ namespace VLC_Streamer_Configuration.Pages
                     return;
                 }
             }
-            if (!String.IsNullOrEmpty(DriveSelectDialog.SelectedDrive))
-            {
-                ApplicationSettings.Instance.ExportMoviesActive = true;
-                ApplicationSettings.Instance.ExportDrive = DriveSelectDialog.SelectedDrive;
-                ButtonContent.Content = "Cancel movie export";
-            }
+            ApplicationSettings.Instance.ExportMoviesActive = true;
+            ApplicationSettings.Instance.ExportDrive = DriveSelectDialog.SelectedDrive;
+            ButtonContent.Content = "Cancel movie export";
             startExportThread();
         }
 
