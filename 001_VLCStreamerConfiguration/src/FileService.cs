@@ -37,9 +37,10 @@ namespace VLC_Streamer_Configuration
             {
                 // Plain string concatenation, so file is expected to start with a separator. The
                 // directory is normalised with GetFullPath so ".." segments are resolved before
-                // the prefix test. The test is case-sensitive and has no boundary check on the
-                // prefix.
-                return Path.GetFullPath(Path.GetDirectoryName(SettingsService.ApplicationSettings.Instance.WorkingFolder + file)).StartsWith(SettingsService.ApplicationSettings.Instance.WorkingFolder);
+                // the prefix test. The test is case-sensitive and ends at a separator, so a
+                // sibling folder whose name starts with the working folder's name is outside.
+                var workingFolder = SettingsService.ApplicationSettings.Instance.WorkingFolder;
+                return (Path.GetFullPath(Path.GetDirectoryName(workingFolder + file)) + Path.DirectorySeparatorChar).StartsWith(workingFolder.TrimEnd('\\', '/') + Path.DirectorySeparatorChar);
             }
             catch
             {

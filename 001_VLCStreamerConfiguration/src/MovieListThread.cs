@@ -30,12 +30,20 @@ namespace VLC_Streamer_Configuration
                 {
                     while (ThreadActive)
                     {
-                        // This static reference is replaced, never mutated, so readers holding the
-                        // old object see a consistent list.
-                        MovieList = GetMovies();
-                        if (MovieListUpdated != null)
+                        // A failed pass is dropped; the next pass tries again.
+                        try
                         {
-                            MovieListUpdated();
+                            // This static reference is replaced, never mutated, so readers holding
+                            // the old object see a consistent list.
+                            MovieList = GetMovies();
+                            if (MovieListUpdated != null)
+                            {
+                                MovieListUpdated();
+                            }
+                        }
+                        catch (Exception)
+                        {
+                            // An abort is raised again at the end of this block and ends the loop.
                         }
                         // Refresh period of 10 seconds.
                         Thread.Sleep(10 * 1000);
@@ -48,7 +56,7 @@ namespace VLC_Streamer_Configuration
             _thread.Start();
         }
 
-        public static void RunOnce(bool updateUI = true)
+        public static void RunOnce(bool updateUI = true, int attempts = 3)
         {
             try
             {
@@ -60,9 +68,11 @@ namespace VLC_Streamer_Configuration
             }
             catch
             {
-                // Retries recursively with no limit or delay; a failure that persists recurses
-                // until the stack overflows.
-                RunOnce(updateUI);
+                // Retries a few times; a failure that persists is then dropped.
+                if (attempts > 1)
+                {
+                    RunOnce(updateUI, attempts - 1);
+                }
             }
         }
 

@@ -109,7 +109,7 @@ namespace VLC_Streamer_Configuration
                 {
                     // Only a whole-number percent passes; time text such as "00:02:00" or an empty
                     // progress yields null.
-                    var value = formattedProgress.Replace("%", "");
+                    var value = (formattedProgress ?? "").Replace("%", "");
                     try
                     {
                         var number = int.Parse(value);
@@ -168,12 +168,13 @@ namespace VLC_Streamer_Configuration
                     if (_createParams != null && _createParams.ContainsKey("movieinfo"))
                     {
                         var movieinfoJObject = _createParams["movieinfo"] as JObject;
-                        if (movieinfoJObject != null && movieinfoJObject["duration"] != null)
+                        if (movieinfoJObject != null && movieinfoJObject["duration"] != null && movieinfoJObject["duration"].ToString() != "0")
                         {
                             try
                             {
                                 // Percent of duration, for example 120 seconds over a 600-second
-                                // movie gives 120*0.9/600*99 = 17.82, shown as "17%".
+                                // movie gives 120*0.9/600*99 = 17.82, shown as "17%". A duration of
+                                // "0" keeps the time text.
                                 var durationtimeInsecFloat =
                                     ((float) numsegments*0.9f/
                                      float.Parse(movieinfoJObject["duration"].ToString(),
@@ -190,11 +191,11 @@ namespace VLC_Streamer_Configuration
                             // duration of "0" is skipped and a result above 100 keeps the time
                             // text.
                             var movieinfoDict = _createParams["movieinfo"] as Dictionary<string, object>;
-                            if (movieinfoDict != null && movieinfoDict["duration"] != null)
+                            if (movieinfoDict != null && movieinfoDict.ContainsKey("duration") && movieinfoDict["duration"] != null)
                             {
                                 try
                                 {
-                                    if ((string)movieinfoDict["duration"] != "0")
+                                    if (movieinfoDict["duration"].ToString() != "0")
                                     {
                                         var durationtimeInsecFloat =
                                             ((float)numsegments * 0.9f /

@@ -22,10 +22,11 @@ namespace VLC_Streamer_Configuration
         private static Thread _checkThread;
         private static bool runThread = true;
         /// <summary>
-        /// Plain bool guard against reentrant CheckQueue calls; every return path inside the method
-        /// must clear it again or checks stop for good.
+        /// Guard against concurrent CheckQueue calls, tested and set under semaphoreLock; every
+        /// return path inside the method must clear it again or checks stop for good.
         /// </summary>
         private static bool semaphore = false;
+        private static readonly object semaphoreLock = new object();
         private static volatile List<QueueEntry> _queueList;
 
         public static int ConversionProcessCount = 1;
@@ -226,7 +227,7 @@ namespace VLC_Streamer_Configuration
             var files = Directory.GetFiles(path).ToList();
             foreach (var file in files)
             {
-                if (file != "_deleteMe")
+                if (Path.GetFileName(file) != "_deleteMe")
                     File.Delete(file);
             }
 
@@ -248,8 +249,11 @@ namespace VLC_Streamer_Configuration
       
         public static void CheckQueue()
         {
-            if (semaphore) return;
-            semaphore = true;
+            lock (semaphoreLock)
+            {
+                if (semaphore) return;
+                semaphore = true;
+            }
 
             // Delete old files in the Temporary Folder
             try
@@ -263,8 +267,12 @@ namespace VLC_Streamer_Configuration
                     if (Path.GetExtension(fileName) != @".txt") continue;
                     var filePath = File.ReadAllText(fileName);
 
-                    File.SetAttributes(filePath, FileAttributes.Normal);
-                    File.Delete(filePath);
+                    // A file that is already gone needs no deleting; its note still goes.
+                    if (File.Exists(filePath))
+                    {
+                        File.SetAttributes(filePath, FileAttributes.Normal);
+                        File.Delete(filePath);
+                    }
 
                     try
                     {
@@ -328,12 +336,15 @@ namespace VLC_Streamer_Configuration
             // Refresh config
             ConfigService.ReadCurrentConfig();
 
+            // Entries that could not be read or taken stay in the folder for the next check.
+            var failedEntries = new List<string>();
+
             // Are more VLC processes allowed to run? Then add one from the queue..
             while (AppConfig.MaxVlcProcesses > MainWindowModel.VlcInstanceCount)
             {
                 try
                 {
-                    _queueList = GetQueue();
+                    _queueList = GetQueue().Where(entry => !failedEntries.Contains(entry.FileName)).ToList();
                     if (_queueList.Count == 0)
                     {
                         semaphore = false;
@@ -361,6 +372,7 @@ namespace VLC_Streamer_Configuration
                 }
                 catch  
                 {
+                    failedEntries.Add(_queueList[0].FileName);
                 }
             }
             semaphore = false;

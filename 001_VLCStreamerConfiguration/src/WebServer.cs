@@ -111,6 +111,11 @@ namespace VLC_Streamer_Configuration
 
         private void BrowseTimerElapsed(object sender, ElapsedEventArgs e)
         {
+            // A stopped server is neither checked nor advertised again.
+            if (_server == null)
+            {
+                return;
+            }
             // Read before the browse is restarted, so the result covers the window that just
             // ended.
             bool bSuccess = BonjourService.Instance.BrowseSuccess;
@@ -151,11 +156,11 @@ namespace VLC_Streamer_Configuration
                 {
                     BonjourService.Instance.Deadvertise();
                     BonjourService.Instance.DeadvertiseSecondary();
-                    RegisterBonjour();
                 }
                 catch
                 {
                 }
+                RegisterBonjour();
             }
         }
 
@@ -278,6 +283,8 @@ namespace VLC_Streamer_Configuration
                 return;
 
             BonjourService.Instance.Deadvertise();
+            BonjourService.Instance.DeadvertiseSecondary();
+            BonjourService.Instance.StopBrowse();
 
             // _browseTimer is null if RegisterBonjour never ran, and only the most recent timer is
             // stopped.

@@ -53,7 +53,9 @@ namespace VLC_Streamer_Configuration
         private void ConversionSpeedEditPreviewTextInput(object sender, TextCompositionEventArgs e)
         {
             TextBox fieldValue = sender as TextBox;
-            string text = fieldValue.Text.Insert(fieldValue.SelectionStart, e.Text);
+            // The typed text replaces the selection.
+            string keptText = fieldValue.Text.Remove(fieldValue.SelectionStart, fieldValue.SelectionLength);
+            string text = keptText.Insert(fieldValue.SelectionStart, e.Text);
             // Spaces are refused here because double.Parse would accept surrounding whitespace.
             if (e.Text == " ")
             {
@@ -61,7 +63,7 @@ namespace VLC_Streamer_Configuration
                 return;
             }
             // A lone separator would not parse, so it is let through once while the text has none.
-            if (e.Text == NumberFormatInfo.CurrentInfo.NumberDecimalSeparator && !fieldValue.Text.Contains(NumberFormatInfo.CurrentInfo.NumberDecimalSeparator))
+            if (e.Text == NumberFormatInfo.CurrentInfo.NumberDecimalSeparator && !keptText.Contains(NumberFormatInfo.CurrentInfo.NumberDecimalSeparator))
             {
                 e.Handled = false;
                 return;

@@ -202,7 +202,9 @@ namespace VLC_Streamer_Core
 
             virtualParentRealPath = realPath;
             virtualParent = rootEntry;
-            directory = directory.Replace(rootEntry, realPath);
+            // Only the virtual root is replaced; a sub-folder of the same name stays.
+            var rootIndex = directory.IndexOf(rootEntry, StringComparison.Ordinal);
+            directory = directory.Substring(0, rootIndex) + realPath + directory.Substring(rootIndex + rootEntry.Length);
 
             if (directory.StartsWith("\\\\") && directory.Length > "\\\\".Length)
                 directory = directory.Substring("\\\\".Length);

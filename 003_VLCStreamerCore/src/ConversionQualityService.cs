@@ -119,9 +119,10 @@ namespace VLC_Streamer_Core
                     return "";
             }
             answer += "\r\n\r\n";
-            answer += string.Format("Width: {0} px.\r\n",Value.VideoQuality.Width);
-            answer += string.Format("Video bitrate: {0} Kbps.\r\n", Value.VideoQuality.Bitrate);
-            answer += string.Format("Audio bitrate: {0} Kbps.", Value.AudioQuality.Bitrate);
+            var settings = GetSettings(conversionQualitySelection);
+            answer += string.Format("Width: {0} px.\r\n",settings.VideoQuality.Width);
+            answer += string.Format("Video bitrate: {0} Kbps.\r\n", settings.VideoQuality.Bitrate);
+            answer += string.Format("Audio bitrate: {0} Kbps.", settings.AudioQuality.Bitrate);
             return answer;
         }
 

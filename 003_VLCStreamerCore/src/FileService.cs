@@ -30,8 +30,8 @@ namespace VLC_Streamer_Core
         {
             try
             {
-                var fullPath = Path.GetFullPath(Path.GetDirectoryName(ApplicationSettings.Instance.WorkingFolder + file));
-                return fullPath.StartsWith(ApplicationSettings.Instance.WorkingFolder);
+                var fullPath = Path.GetFullPath(Path.GetDirectoryName(ApplicationSettings.Instance.WorkingFolder + file)) + Path.DirectorySeparatorChar;
+                return fullPath.StartsWith(ApplicationSettings.Instance.WorkingFolder.TrimEnd('\\', '/') + Path.DirectorySeparatorChar);
             }
             catch
             {

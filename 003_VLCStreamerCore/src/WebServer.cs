@@ -160,6 +160,11 @@ namespace VLC_Streamer_Core
                 return;
             }
             BonjourService.Instance.Deadvertise();
+            BonjourService.Instance.StopBrowse();
+            if (_browseTimer != null)
+            {
+                _browseTimer.Stop();
+            }
             _server.Stop();
             _server = null;
         }

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -50,7 +51,10 @@ namespace VLCStreamer.Tests
                 { "sout", "--sout=#transcode{vcodec=h264,acodec=aac,ab=96}" + LiveHttp },
                 { "audiotrack", "2" },
                 { "subtitletrack", "3" },
-                { "--sub-language", "\"eng\"" }
+                { "--sub-language", "\"eng\"" },
+                // Player options that are not the program's own are not passed on from a request.
+                { "--extraintf", "lua" },
+                { "args", "--lua-config=x" }
             };
 
             var result = CreateInTestMode(request);
@@ -147,6 +151,15 @@ namespace VLCStreamer.Tests
                 settings.ResetConversionSettings();
                 settings.ConversionSetting = ConversionQualitySelection.Normal;
             }
+        }
+
+        [Fact]
+        public void QualityDescriptionGivesTheAskedPresetsValues()
+        {
+            ApplicationSettings.Instance.ConversionSetting = ConversionQualitySelection.Normal;
+
+            Assert.EndsWith("\r\n\r\nWidth: 960 px.\r\nVideo bitrate: 1800 Kbps.\r\nAudio bitrate: 100 Kbps.",
+                ConversionQualityService.GetQualityDescription(ConversionQualitySelection.High));
         }
 
         [Fact]
@@ -254,6 +267,62 @@ namespace VLCStreamer.Tests
         }
 
         [Fact]
+        public void CheckQueueGetsPastAnUnreadableEntryAndAVanishedTemporaryCopy()
+        {
+            // Notes on temporary copies to delete: one whose copy is already gone, one whose copy is there.
+            var temp = ApplicationSettings.Instance.TempFolder;
+            var copy = Path.Combine(temp, Guid.NewGuid() + ".mkv");
+            File.WriteAllText(copy, "movie");
+            var notes = new[] { Path.Combine(temp, Guid.NewGuid() + ".txt"), Path.Combine(temp, Guid.NewGuid() + ".txt") };
+            File.WriteAllText(notes[0], Path.Combine(temp, "gone.mkv"));
+            File.WriteAllText(notes[1], copy);
+            var movie = ConversionTests.NewMovieFile("Next.mkv");
+            var next = QueueService.AddToQueue(movie, new Dictionary<string, string> { { "file", movie } }, out _);
+            var unreadable = QueueService.Folder + "\\unreadable.params.txt";
+            File.WriteAllText(unreadable, "{not json");
+
+            var check = new Thread(QueueService.CheckQueue) { IsBackground = true };
+            check.Start();
+
+            Assert.True(check.Join(10000));
+            Assert.False(File.Exists(next));
+            Assert.True(File.Exists(unreadable));
+            Assert.False(File.Exists(copy));
+            Assert.DoesNotContain(notes, File.Exists);
+        }
+
+        [Fact]
+        public void MovieListRefreshOutlivesAFailingUpdate()
+        {
+            var calls = 0;
+            var nextPass = new ManualResetEventSlim();
+            Action failing = () =>
+            {
+                if (++calls == 5)
+                {
+                    MovieListThread.ThreadActive = false;
+                    nextPass.Set();
+                }
+                throw new InvalidOperationException("window closed");
+            };
+            MovieListThread.MovieListUpdated += failing;
+            try
+            {
+                // RunOnce tries three times, then gives up.
+                MovieListThread.RunOnce();
+                Assert.Equal(3, calls);
+
+                // The background loop's first pass fails too; its next pass, ten seconds on, still runs.
+                MovieListThread.StartThread();
+                Assert.True(nextPass.Wait(15000));
+            }
+            finally
+            {
+                MovieListThread.MovieListUpdated -= failing;
+            }
+        }
+
+        [Fact]
         public void CheckQueueRemovesAMovieFolderMarkedForDeletion()
         {
             var folder = MovieFolder("Old", Params("Old"), 3);
@@ -312,6 +381,14 @@ namespace VLCStreamer.Tests
             // No playlist yet but its VLC process lives: processing, reported to phones as not processed.
             Assert.Equal("Processing", Movie("Running").readableStatus);
             Assert.Equal("not processed", Movie("Running").status);
+
+            // A zero duration, or movie info without one, keeps the time; no progress gives no percent.
+            MovieFolder("Zero", Params("Zero", ",\"movieinfo\":{\"duration\":0}"), 6);
+            Assert.Equal("Ready to play now (Processed: 00:01:00)", Movie("Zero").readableStatus);
+            var noDuration = new MovieTypes.GetMoviesResult("Info", "segments-3",
+                new Dictionary<string, object> { { "movieinfo", new Dictionary<string, object> { { "title", "Info" } } } });
+            Assert.Equal("00:00:30", noDuration.formattedProgress);
+            Assert.Null(new MovieTypes.GetMoviesResult().convertedpercent);
         }
     }
 }

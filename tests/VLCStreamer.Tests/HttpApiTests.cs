@@ -7,7 +7,9 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Xml.Linq;
+using System.Diagnostics;
 using Hobbyist_Core;
+using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using VLC_Streamer_Configuration;
 using VLC_Streamer_Configuration.SettingsService;
@@ -128,6 +130,12 @@ namespace VLCStreamer.Tests
             var files = Json("/?command=browse&dir=%2F" + name)["files"];
             Assert.Equal(new[] { "Series|dir", "film.mp4|file" }, files.Select(f => f["name"] + "|" + f["type"]));
             Assert.Equal(name + "/Series", (string)files[0]["path"]);
+
+            // A sub-folder named like its allowed folder.
+            var inner = Path.Combine(ApplicationSettings.Instance.LimitDirectoriesList[0], name);
+            Directory.CreateDirectory(inner);
+            File.WriteAllText(Path.Combine(inner, "inner.mp4"), "movie");
+            Assert.Equal("inner.mp4", (string)Assert.Single(Json("/?command=browse&dir=%2F" + name + "%2F" + name)["files"])["name"]);
         }
 
         [Fact]
@@ -196,6 +204,34 @@ namespace VLCStreamer.Tests
         }
 
         [Fact]
+        public void InfoStartsVlcAgainAfterATimeOut()
+        {
+            // A stand-in vlc.exe: its first run writes nothing, so that info times out; later runs
+            // write what VLC's dumpmeta script logs.
+            var vlcFolder = TestEnvironment.NewFolder("vlc");
+            var vlc = Path.Combine(vlcFolder, "vlc.exe");
+            File.WriteAllText(vlc, "#!/bin/sh\n[ -e \"$0.ran\" ] || { touch \"$0.ran\"; exit 0; }\n"
+                + "for a; do case \"$a\" in --logfile=*) log=\"${a#--logfile=}\";; esac; done\n"
+                + "printf 'lua: Duration: 600\\nlua: Title: film\\n-- logger module stopped --\\n' > \"$log\"\n");
+            Process.Start("chmod", "+x " + vlc).WaitForExit();
+            using (var key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\VideoLAN\\VLC"))
+            {
+                key.SetValue("InstallDir", vlcFolder);
+            }
+            try
+            {
+                var info = "/?command=info&file=" + Uri.EscapeDataString("/videos/" + Path.GetFileName(vlcFolder) + ".mp4");
+
+                Assert.Equal("timed out waiting for the response", (string)Json(info)["error"]);
+                Assert.Equal("600", (string)Json(info)["info"]["Duration"]);
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKeyTree("SOFTWARE\\VideoLAN");
+            }
+        }
+
+        [Fact]
         public void PlaylistIsServedFixedAndSegmentsAsMpegTs()
         {
             var folder = PrepareMovie("Movie A", "srv00001",
@@ -221,9 +257,14 @@ namespace VLCStreamer.Tests
         public void FilesOutsideTheWorkingFolderOrMissingAreNotFound()
         {
             var outside = TestEnvironment.NewFolder("outside");
-            File.WriteAllText(Path.Combine(outside, "stream.m3u8"), "#EXTM3U\n");
-
-            Assert.Equal("HTTP/1.1 404 Not Found", RawStatusLine("/../" + Path.GetFileName(outside) + "/stream.m3u8"));
+            // A sibling whose name starts with the working folder's.
+            var sibling = _workingFolder + "-old";
+            foreach (var folder in new[] { outside, sibling })
+            {
+                Directory.CreateDirectory(folder);
+                File.WriteAllText(Path.Combine(folder, "stream.m3u8"), "#EXTM3U\n");
+                Assert.Equal("HTTP/1.1 404 Not Found", RawStatusLine("/../" + Path.GetFileName(folder) + "/stream.m3u8"));
+            }
             Assert.Equal(HttpStatusCode.NotFound, Get("/Movie%20A/stream.m3u8").StatusCode);
         }
 

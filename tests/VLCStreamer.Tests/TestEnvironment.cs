@@ -27,6 +27,8 @@ namespace VLCStreamer.Tests
         {
             // Mono reads the application data folder from XDG_CONFIG_HOME on every call.
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
+            // Mono keeps HKEY_LOCAL_MACHINE here, where a test can register a stand-in VLC.
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
             Directory.CreateDirectory(Root);
             AppDomain.CurrentDomain.ProcessExit += (sender, args) =>
             {

@@ -137,6 +137,7 @@ namespace VLC_Streamer_Configuration.Models
                     movieWithInfo.DisplayName = movie.displayedName;
                     movieWithInfo.FileToDelete = movie.fileToDelete;
                 }
+                MovieList.RemoveAll(x => currList.movies.All(y => y.serverId != x.serverId));
                 var processingMovieCount =
                     currList.movies.Count(movie => movie.readableStatus.ToLower().Contains("processing") || movie.readableStatus.ToLower().Contains(":") || movie.readableStatus.Contains("%"));
                 if (processingMovieCount > 0)
@@ -159,8 +160,6 @@ namespace VLC_Streamer_Configuration.Models
                 }
                 else
                     MainWindow.Instance.TaskbarItemInfo.ProgressState = TaskbarItemProgressState.None;
-
-                MovieList.RemoveAll(x => currList.movies.All(y => y.serverId != x.serverId));
             }
         }
 
@@ -511,6 +510,12 @@ namespace VLC_Streamer_Configuration.Models
             return retVal;
         }
 
+        /// <summary>
+        /// The player options that create2 and the desktop put in a request; no other "--" key is
+        /// passed on to VLC.
+        /// </summary>
+        private static readonly string[] PlayerOptions = { "--subsdec-encoding", "--sub-language", "--audio-language", "--rate", "--no-audio-time-stretch" };
+
         public Result Create(Dictionary<string, string> createParams, bool ignoreDirLimit, bool test, bool relaunch, bool launchedFromDesktop, bool addToQueue = false)
         {
             try
@@ -787,8 +792,9 @@ namespace VLC_Streamer_Configuration.Models
                         RedirectStandardOutput = true,
                         Arguments = "--ignore-config -I dummy --dummy-quiet --no-sout-all --no-crashdump "
                     };
+                // Free player arguments come only from the desktop, never from a phone's request.
                 var argParams = createParams.Where(p => p.Key.Equals("args"));
-                if (argParams.Any())
+                if (argParams.Any() && launchedFromDesktop)
                 {
                     startInfo.Arguments += CommandService.componentsSeparatedByString(argParams.First().Value) + " ";
                 }
@@ -821,7 +827,7 @@ namespace VLC_Streamer_Configuration.Models
                 foreach (var param in createParams)
                 {
                     var sout = param.Value;
-                    if (param.Key.StartsWith("--"))
+                    if (PlayerOptions.Contains(param.Key))
                     {
                         startInfo.Arguments += " " + param.Key;
                         if (param.Value.Length > 0)
@@ -928,11 +934,11 @@ namespace VLC_Streamer_Configuration.Models
 
                 try
                 {
-                    AnalyticsQueueDictionary.Add(new MovieAnalyticsRecord
+                    AnalyticsQueueDictionary[new MovieAnalyticsRecord
                     {
                         MoviePath = movieDir2,
                         FileType = Path.GetExtension(fileName) ?? ""
-                    }, new AnalyticsCountRecord());
+                    }] = new AnalyticsCountRecord();
 
                     checkStatusThread.Start();
                     movieStatusThreads.Add(checkStatusThread);
@@ -1677,7 +1683,7 @@ namespace VLC_Streamer_Configuration.Models
                 }
                 catch { }
             }).Start();
-            InfoConversionActiveDictionary[movieFile] = true;
+            InfoConversionActiveDictionary[movieFile] = false;
             errorMessage = "timed out waiting for the response";
             return false;
         }

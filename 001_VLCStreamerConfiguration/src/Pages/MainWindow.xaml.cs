@@ -256,6 +256,9 @@ namespace VLC_Streamer_Configuration.Pages
                     // whatever
                 }
             }
+            // LoadSettings writes the port label again from these, so a fallback port stays named.
+            NetworkPortDialog.SetPort = originalPort;
+            NetworkPortDialog.UsedPort = ApplicationSettings.Instance.NetworkPort;
 
             // The movie list thread starts whether or not the server came up. RunOnce gives an
             // immediate first refresh.
@@ -420,13 +423,17 @@ namespace VLC_Streamer_Configuration.Pages
             {
                 searcher = new ManagementObjectSearcher(@"root\CIMV2",
                                                         "SELECT * FROM Win32_PerfFormattedData_Counters_ProcessorInformation where Name = \"_Total\"");
-                foreach (ManagementObject queryObj in searcher.Get())
+                using (searcher)
+                using (var results = searcher.Get())
                 {
-                    searcher.Dispose();
+                    foreach (ManagementObject queryObj in results)
+                    {
+                        searcher.Dispose();
 
-                    ulong pt = (ulong) (queryObj["PercentProcessorTime"]);
-                    queryObj.Dispose();
-                    return pt;
+                        ulong pt = (ulong) (queryObj["PercentProcessorTime"]);
+                        queryObj.Dispose();
+                        return pt;
+                    }
                 }
             }
             catch (ManagementException e)
@@ -466,6 +473,7 @@ namespace VLC_Streamer_Configuration.Pages
                     val = cpuCounter.NextValue();
                 } while (val == 0);
 
+                cpuCounter.Dispose();
                 return val;
             }
             catch (Exception ex)
@@ -1582,6 +1590,7 @@ namespace VLC_Streamer_Configuration.Pages
         {
             // Only the path is changed here. The DefaultWorkingFolder flag is left as it was.
             ApplicationSettings.Instance.WorkingFolder = FileService.GetDefaultSiteRootPath();
+            LogHelper.LogFileName = ApplicationSettings.Instance.WorkingFolder + "\\log.txt";
             LoadSettings();
             _dataContext.Model.OnPropertyChanged("WorkingFolder");
         }
@@ -1748,11 +1757,11 @@ namespace VLC_Streamer_Configuration.Pages
                                         }
                                         catch (Exception e)
                                         {
-                                            // A missing file whose message names the export drive
-                                            // is taken to mean the drive was removed, so the
-                                            // export is switched off. break only leaves the
-                                            // current pass.
-                                            if (e is System.IO.FileNotFoundException)
+                                            // A missing file or folder or another I/O error whose
+                                            // message names the export drive is taken to mean the
+                                            // drive was removed, so the export is switched off.
+                                            // break only leaves the current pass.
+                                            if (e is System.IO.IOException)
                                             {
                                                 if (e.Message.Contains(ApplicationSettings.Instance.ExportDrive))
                                                 {
