@@ -264,6 +264,7 @@ namespace VLCStreamer.Tests
                 Directory.CreateDirectory(folder);
                 File.WriteAllText(Path.Combine(folder, "stream.m3u8"), "#EXTM3U\n");
                 Assert.Equal("HTTP/1.1 404 Not Found", RawStatusLine("/../" + Path.GetFileName(folder) + "/stream.m3u8"));
+                Assert.False(VLC_Streamer_Core.FileService.PathAllowed("/../" + Path.GetFileName(folder) + "/stream.m3u8"));
             }
             Assert.Equal(HttpStatusCode.NotFound, Get("/Movie%20A/stream.m3u8").StatusCode);
         }
