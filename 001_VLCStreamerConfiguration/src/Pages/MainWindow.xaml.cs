@@ -428,8 +428,6 @@ namespace VLC_Streamer_Configuration.Pages
                 {
                     foreach (ManagementObject queryObj in results)
                     {
-                        searcher.Dispose();
-
                         ulong pt = (ulong) (queryObj["PercentProcessorTime"]);
                         queryObj.Dispose();
                         return pt;
