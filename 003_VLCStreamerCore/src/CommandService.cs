@@ -66,11 +66,11 @@ namespace VLC_Streamer_Core
             #region Browse
             if (cmd.Contains("command=browse"))
             {
-                var res2 = System.Uri.UnescapeDataString(CommandParser.GetParam(cmd, BrowseDirToken));
+                var browseDir = System.Uri.UnescapeDataString(CommandParser.GetParam(cmd, BrowseDirToken));
                 
                 try
                 {
-                    res = ResponseHandler.GetResponse(BrowseHandler.Browse(res2), format);
+                    res = ResponseHandler.GetResponse(BrowseHandler.Browse(browseDir), format);
                 }
                 catch (FileNotFoundException)
                 {

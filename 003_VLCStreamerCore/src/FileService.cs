@@ -166,13 +166,13 @@ namespace VLC_Streamer_Core
                         return "";
 
                     int j = path.IndexOf("/", i + 1);
-                    var absolutePath = path.Substring(i + 1, j == -1 ? path.Length - i - 1 : j - i - 1);
-                    var ppp = "";
+                    var folderName = path.Substring(i + 1, j == -1 ? path.Length - i - 1 : j - i - 1);
+                    var folderPath = "";
                     foreach (ShellFileSystemFolder shellFolder in shellLibrary)
                     {
-                        if (shellFolder.Name.Equals(absolutePath))
+                        if (shellFolder.Name.Equals(folderName))
                         {
-                            ppp = shellFolder.Path;
+                            folderPath = shellFolder.Path;
                             break;
                         }
                     }
@@ -182,7 +182,7 @@ namespace VLC_Streamer_Core
                     {
                         restOfPath = path.Substring(j + 1, path.Length - j - 1);
                     }
-                    return ppp + "/" + restOfPath;
+                    return folderPath + "/" + restOfPath;
                 }
             }
 
