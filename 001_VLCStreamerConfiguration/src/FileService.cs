@@ -226,9 +226,9 @@ namespace VLC_Streamer_Configuration
                 var found = "";
                 foreach (var folder in library)
                 {
-                    if (((ShellObject)folder).Name.Equals(folderName))
+                    if (folder.Name.Equals(folderName))
                     {
-                        found = ((ShellFileSystemFolder)folder).Path;
+                        found = folder.Path;
                         break;
                     }
                 }
