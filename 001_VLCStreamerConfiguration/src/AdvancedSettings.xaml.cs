@@ -65,7 +65,7 @@ namespace VLC_Streamer_Configuration
             fontSample.Visibility = fontButton.Visibility = fontVisibility;
 
             // MaxConversions 1..4 maps to indexes 0..3.
-            checkboxMaxConv.SelectedIndex = SettingsService.ApplicationSettings.Instance.MaxConversions - 1;
+            comboMaxConv.SelectedIndex = SettingsService.ApplicationSettings.Instance.MaxConversions - 1;
 
             var speedVisibility = checkboxAdjust.IsChecked == true? Visibility.Visible : Visibility.Hidden;
 
@@ -175,7 +175,7 @@ namespace VLC_Streamer_Configuration
             SettingsService.ApplicationSettings.Instance.SpeedAdjustmentOn = checkboxAdjust.IsChecked ?? false;
             SettingsService.ApplicationSettings.Instance.ShowSubtitles = checkboxSubtitles.IsChecked ?? false;
             // Index 0..3 becomes 1..4 conversions.
-            SettingsService.ApplicationSettings.Instance.MaxConversions = checkboxMaxConv.SelectedIndex + 1;
+            SettingsService.ApplicationSettings.Instance.MaxConversions = comboMaxConv.SelectedIndex + 1;
             SettingsService.ApplicationSettings.Instance.CustomFont = checkboxFont.IsChecked ?? false;
             if (comboAudioEncoding.SelectedIndex == 0)
             {
@@ -222,7 +222,7 @@ namespace VLC_Streamer_Configuration
             LoadAdvancedSettings();
         }
 
-        private void CheckboxMaxConv_OnSelectionChanged(object sender, SelectionChangedEventArgs e)
+        private void ComboMaxConv_OnSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             SaveAdvancedSettings();
         }
@@ -236,7 +236,7 @@ namespace VLC_Streamer_Configuration
         /// Saving runs only when a drag ends; ValueChanged below only updates the label, so a drag
         /// does not save on every tick.
         /// </summary>
-        private void SpeedSlider_OnValueChanged(object sender, DragCompletedEventArgs dragCompletedEventArgs)
+        private void SpeedSlider_OnDragCompleted(object sender, DragCompletedEventArgs dragCompletedEventArgs)
         {
             SaveAdvancedSettings();
         }
@@ -280,7 +280,7 @@ namespace VLC_Streamer_Configuration
         {
             var editSpeed = new ConversionSpeedWindow();
             editSpeed.Owner = this;
-            editSpeed.networkPortEdit.Text = labelSpeed.Text;
+            editSpeed.conversionSpeedEdit.Text = labelSpeed.Text;
             editSpeed.ShowDialog();
         }
 
@@ -307,7 +307,7 @@ namespace VLC_Streamer_Configuration
             SaveAdvancedSettings();
         }
 
-        private void comboEncoding_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        private void comboAudioEncoding_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             SaveAdvancedSettings();
         }

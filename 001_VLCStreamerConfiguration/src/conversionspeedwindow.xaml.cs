@@ -19,32 +19,32 @@ namespace VLC_Streamer_Configuration
 
         private void SaveAndClose()
         {
-            double portNumber = 0;
+            double speed = 0;
             try
             {
                 // A value that fails to parse leaves 0, which the range check below rejects with
                 // the message.
-                portNumber = double.Parse(networkPortEdit.Text);
+                speed = double.Parse(conversionSpeedEdit.Text);
             }
             catch
             {
             }
             // Both ends are accepted, so 0.5 and 4 are valid.
-            if (portNumber < 0.5 || portNumber > 4)
+            if (speed < 0.5 || speed > 4)
             {
                 MetroMessageBoxDispatcher.Instance.Show("Please enter conversion speed between 0.5 and 4.", "VLC Streamer", MessageBoxMetro.MessageBoxType.OK, this);
                 return;
             }
             // The owner's slider works in percent, so 1.5 shows as 150.
-            ApplicationSettings.Instance.SpeedAdjustment = (float)portNumber;
-            ((AdvancedSettings)Owner).speedSlider.Value = portNumber * 100;
+            ApplicationSettings.Instance.SpeedAdjustment = (float)speed;
+            ((AdvancedSettings)Owner).speedSlider.Value = speed * 100;
             Close();
         }
 
         private void setConversionSpeedButton_Click(object sender, RoutedEventArgs e)
         {
             // Empty text does nothing and shows no message.
-            if (networkPortEdit.Text.Length > 0)
+            if (conversionSpeedEdit.Text.Length > 0)
             {
                 SaveAndClose();
             }
@@ -83,8 +83,8 @@ namespace VLC_Streamer_Configuration
         private void ConversionSpeedWindow_OnLoaded(object sender, RoutedEventArgs e)
         {
             // Selecting everything lets the first keystroke replace the shown value.
-            networkPortEdit.Focus();
-            networkPortEdit.SelectAll();
+            conversionSpeedEdit.Focus();
+            conversionSpeedEdit.SelectAll();
         }
     }
 }
