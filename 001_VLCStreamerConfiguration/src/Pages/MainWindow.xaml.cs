@@ -1147,7 +1147,7 @@ namespace VLC_Streamer_Configuration.Pages
             if ((bool)!checkBoxCustomPort.IsChecked)
             {
                 ApplicationSettings.Instance.NetworkPortIsDefault = true;
-                ApplicationSettings.Instance.NetworkPort = 54340;
+                ApplicationSettings.Instance.NetworkPort = ApplicationSettings.DefaultNetworkPort;
                 _networkPortCheckboxRefresh = true;
             }
             NetworkPortDialog.SaveNetworkPort(this);

@@ -110,7 +110,7 @@ namespace VLC_Streamer_Configuration.Pages
 
         private void setDefaultPortButton_Click(object sender, RoutedEventArgs e)
         {
-            networkPortEdit.Text = 54340.ToString();
+            networkPortEdit.Text = ApplicationSettings.DefaultNetworkPort.ToString();
             SaveAndClose();
         
         }
