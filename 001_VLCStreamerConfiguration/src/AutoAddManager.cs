@@ -170,7 +170,6 @@ namespace VLC_Streamer_Configuration
         {
             Hobbyist_Core.LogHelper.LogMessage(partialPath + " being considered for auto-add");
 
-            var wpath = partialPath;
             MovieFileAttributes? newAttributes = null;
             //ok now we can see file attributes
             try
@@ -237,7 +236,7 @@ namespace VLC_Streamer_Configuration
             Hobbyist_Core.LogHelper.LogMessage(partialPath + " ready to add for processing");
             // The name is recorded and saved so later scans skip the file.
             AutoAddedMovies.Add(Path.GetFileName(partialPath));
-            addMovieForFile(wpath);
+            addMovieForFile(partialPath);
             SaveAutoAddMovieList();
         }
 

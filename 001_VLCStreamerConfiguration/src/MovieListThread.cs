@@ -104,7 +104,7 @@ namespace VLC_Streamer_Configuration
             lock (lockObject)
             {
                 var res = new MovieTypes.GetMoviesResultDict() { movies = new List<MovieTypes.GetMoviesResult>() };
-                List<QueueEntry> qQ = QueueService.GetQueue();
+                List<QueueEntry> queue = QueueService.GetQueue();
 
                 // retrieve all information
                 foreach (
@@ -207,7 +207,7 @@ namespace VLC_Streamer_Configuration
                 }
 
                 // .. add also movies in the queue
-                foreach (var x in qQ.Where(x => x.FileName != null))
+                foreach (var x in queue.Where(x => x.FileName != null))
                 {
                     try
                     {

@@ -112,7 +112,7 @@ namespace VLC_Streamer_Configuration
                     var value = (formattedProgress ?? "").Replace("%", "");
                     try
                     {
-                        var number = int.Parse(value);
+                        int.Parse(value);
                     }
                     catch
                     {

@@ -15,7 +15,7 @@ namespace VLC_Streamer_Configuration
                 var version = Assembly.GetExecutingAssembly().GetName().Version;
 
                 // Minor version is padded to two digits, so version 3.5 shows as "3.05".
-                return version.Major + "." + String.Format("{0:00}", int.Parse(version.Minor.ToString()));
+                return version.Major + "." + String.Format("{0:00}", version.Minor);
             }
         }
 

@@ -54,7 +54,7 @@ namespace VLC_Streamer_Configuration
             {
                 // The result is discarded, and any exception here is ignored so it never blocks
                 // startup.
-                var ret = ResponseHandler.GetResponse<MovieTypes.GetMoviesResultDict>(MovieListThread.GetMovies(), ResponseHandler.Format.JSONP);
+                ResponseHandler.GetResponse(MovieListThread.GetMovies(), ResponseHandler.Format.JSONP);
             }
             catch (Exception e)
             {
@@ -178,9 +178,6 @@ namespace VLC_Streamer_Configuration
             _browseTimer.AutoReset = false;
 
 
-            // The service type doubles as the advertised name and the browse target.
-            string uuid = BONJOUR_ID; 
-
             Hashtable txt = new Hashtable();
 
             txt["http"] = ApplicationSettings.Instance.NetworkPort.ToString();
@@ -196,8 +193,8 @@ namespace VLC_Streamer_Configuration
             try
             {
                 BonjourService.Instance.Advertise(ApplicationSettings.Instance.NetworkPort,ApplicationSettings.GetMDNSResponderPath(),
-                    uuid, txt);
-                BonjourService.Instance.Browse(uuid, ApplicationSettings.GetMDNSResponderPath());
+                    BONJOUR_ID, txt);
+                BonjourService.Instance.Browse(BONJOUR_ID, ApplicationSettings.GetMDNSResponderPath());
             }
             catch (Exception x)
             {
