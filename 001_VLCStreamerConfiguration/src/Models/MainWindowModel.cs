@@ -206,15 +206,13 @@ namespace VLC_Streamer_Configuration.Models
             get
             {
                 ConfigService.ReadCurrentConfig();
-                var ret = "--sout=#transcode{vcodec=h264" + (ApplicationSettings.Instance.ShowSubtitles ? ",soverlay" : "") + ",acodec=" + (AppConfig.AacAudio ? "aac" : "mp3") + ",channels=2,venc=x264{hrd=vbr,profile=baseline,level=3,preset=fast,keyint=###keyint###,ref=1,vbv-maxrate=###vb###,vbv-bufsize=###vb###},width=###width###" + (AppConfig.Framerate == 0 ? "" : ",fps=" + Math.Round(AppConfig.Framerate, 3)) + (ApplicationSettings.Instance.Deinterlace ? ",deinterlace" : "") + ",ab=###ab###}:std{access=livehttp{seglen=10,index=\"" + "##dest##" + "/stream.m3u8\",index-url=stream-###.ts},mux=ts{use-key-frames},dst=\"" + "##dest##" + "/stream-###.ts\"}";
-                return ret;
+                return "--sout=#transcode{vcodec=h264" + (ApplicationSettings.Instance.ShowSubtitles ? ",soverlay" : "") + ",acodec=" + (AppConfig.AacAudio ? "aac" : "mp3") + ",channels=2,venc=x264{hrd=vbr,profile=baseline,level=3,preset=fast,keyint=###keyint###,ref=1,vbv-maxrate=###vb###,vbv-bufsize=###vb###},width=###width###" + (AppConfig.Framerate == 0 ? "" : ",fps=" + Math.Round(AppConfig.Framerate, 3)) + (ApplicationSettings.Instance.Deinterlace ? ",deinterlace" : "") + ",ab=###ab###}:std{access=livehttp{seglen=10,index=\"" + "##dest##" + "/stream.m3u8\",index-url=stream-###.ts},mux=ts{use-key-frames},dst=\"" + "##dest##" + "/stream-###.ts\"}";
             }
         }
 
         public static string CustomSoutTemplate(bool disableSubtitles, bool AacAudio, double Framerate, bool Deinterlace)
         {
-            var ret = "--sout=#transcode{vcodec=h264" + (disableSubtitles ? "" : ",soverlay") + ",acodec=" + (AacAudio ? "aac" : "mp3") + ",channels=2,venc=x264{hrd=vbr,profile=baseline,level=3,preset=fast,keyint=###keyint###,ref=1,vbv-maxrate=###vb###,vbv-bufsize=###vb###},width=###width###" + (Framerate == 0 ? "" : ",fps=" + Math.Round(Framerate, 3)) + (Deinterlace ? ",deinterlace" : "") + ",ab=###ab###}:std{access=livehttp{seglen=10,index=\"" + "##dest##" + "/stream.m3u8\",index-url=stream-###.ts},mux=ts{use-key-frames},dst=\"" + "##dest##" + "/stream-###.ts\"}";
-            return ret;
+            return "--sout=#transcode{vcodec=h264" + (disableSubtitles ? "" : ",soverlay") + ",acodec=" + (AacAudio ? "aac" : "mp3") + ",channels=2,venc=x264{hrd=vbr,profile=baseline,level=3,preset=fast,keyint=###keyint###,ref=1,vbv-maxrate=###vb###,vbv-bufsize=###vb###},width=###width###" + (Framerate == 0 ? "" : ",fps=" + Math.Round(Framerate, 3)) + (Deinterlace ? ",deinterlace" : "") + ",ab=###ab###}:std{access=livehttp{seglen=10,index=\"" + "##dest##" + "/stream.m3u8\",index-url=stream-###.ts},mux=ts{use-key-frames},dst=\"" + "##dest##" + "/stream-###.ts\"}";
         }
 
         public ObservableCollection<MovieTypes.MoviesWithProcessInfo> MovieList { get; set; }
@@ -292,12 +290,12 @@ namespace VLC_Streamer_Configuration.Models
                         LogHelper.LogMessage("Exception enumerating movie dir: " + ex.Message + " " + ex.StackTrace);
                     }
                 }
-                foreach (var file in queue)
+                foreach (var queueEntry in queue)
                 {
-                    LogHelper.LogMessage("Examining queue file " + file);
+                    LogHelper.LogMessage("Examining queue file " + queueEntry);
                     try
                     {
-                        var json = MovieUtils.AddServerIDIfNeeded(file.FileName);
+                        var json = MovieUtils.AddServerIDIfNeeded(queueEntry.FileName);
                         if (json == null)
                         {
                             continue;
@@ -309,7 +307,7 @@ namespace VLC_Streamer_Configuration.Models
                             Name = Path.GetFileNameWithoutExtension(fileobj.ToString()),
                             FileName = fileobj.ToString(),
                             ServerID = serverid.ToString(),
-                            QueueParamsFileName = file.FileName
+                            QueueParamsFileName = queueEntry.FileName
                         });
                     }
                     catch (Exception ex)
@@ -351,10 +349,10 @@ namespace VLC_Streamer_Configuration.Models
         {
             LogHelper.LogMessage("EnqueueMovie " + file);
             bool enqueuesuccess;
-            var serverid = QueueService.AddToQueue(file, createParams, out enqueuesuccess);
+            var queueParamsFile = QueueService.AddToQueue(file, createParams, out enqueuesuccess);
             if (enqueuesuccess)
             {
-                AddCurrentSessionMovie(Path.GetFileNameWithoutExtension(file), Path.GetExtension(file), serverid, createParams, "queued", null, "", true, file);
+                AddCurrentSessionMovie(Path.GetFileNameWithoutExtension(file), Path.GetExtension(file), queueParamsFile, createParams, "queued", null, "", true, file);
             }
         }
 
@@ -531,10 +529,9 @@ namespace VLC_Streamer_Configuration.Models
                 {
                     createParams.TryGetValue("fileToDelete", out fileToDelete);
                 } catch { }
-                var os = createdOnDesktop == "1" ? "Computer" : "Device";
-                LogHelper.LogAnalytics("CreateFrom/" + os, ApplicationSettings.AllowAnonymous);
-                var createMethodStartTime = DateTime.Now;
-                var createMethodStartTimeTicks = createMethodStartTime.Ticks;
+                var createdFrom = createdOnDesktop == "1" ? "Computer" : "Device";
+                LogHelper.LogAnalytics("CreateFrom/" + createdFrom, ApplicationSettings.AllowAnonymous);
+                var createMethodStartTimeTicks = DateTime.Now.Ticks;
                 var vlcInstallation = VLCService.GetVLCPath();
                 if (test)
                 {
@@ -586,7 +583,7 @@ namespace VLC_Streamer_Configuration.Models
                 {                    
                     try
                     {
-                        file = BrowseHandler.ResolveDirectoryName(origBaseFile, out var dirError, out var longError);
+                        file = BrowseHandler.ResolveDirectoryName(origBaseFile, out _, out _);
                         if (isDVD)
                         {
                             file = "dvdsimple:///" + file.Replace("\\", "/");
@@ -627,11 +624,7 @@ namespace VLC_Streamer_Configuration.Models
                     };
                     if (!AnalyticsQueueDictionary.ContainsKey(analyticsRecord))
                     {
-                        AnalyticsQueueDictionary.Add(new MovieAnalyticsRecord
-                        {
-                            MoviePath = file,
-                            FileType = Path.GetExtension(file) ?? ""
-                        }, new AnalyticsCountRecord
+                        AnalyticsQueueDictionary.Add(analyticsRecord, new AnalyticsCountRecord
                         {
                             Count = 0,
                         });
@@ -639,9 +632,7 @@ namespace VLC_Streamer_Configuration.Models
 
                     EnqueueMovie(file, createParams);
 
-                    var queuedEndTime = DateTime.Now;
-                    var queuedEndTimeTicks = queuedEndTime.Ticks;
-                    var queuedResponseTime = (queuedEndTimeTicks - createMethodStartTimeTicks) * 1000 / 10000000;
+                    var queuedResponseTime = (DateTime.Now.Ticks - createMethodStartTimeTicks) / TimeSpan.TicksPerMillisecond;
                     LogHelper.LogMessage("Movie queued, it took " + queuedResponseTime + "ms.");
                     if (!addToQueue)
                         new Thread(QueueService.CheckQueue).Start();
@@ -696,8 +687,8 @@ namespace VLC_Streamer_Configuration.Models
                     if (!FolderService.IsValidFile(origBaseFile))
                     {
                         var copyLoc = FileService.GetCorrectFileNameWithPath(Path.GetFileName(file));
-                        var fileBaseWithoutEncoding = Path.GetDirectoryName(origBaseFile) + "\\" + Path.GetFileNameWithoutExtension(origBaseFile) + ".srt";
-                        if (File.Exists(fileBaseWithoutEncoding))
+                        var sourceSubtitleFile = Path.GetDirectoryName(origBaseFile) + "\\" + Path.GetFileNameWithoutExtension(origBaseFile) + ".srt";
+                        if (File.Exists(sourceSubtitleFile))
                         {
                             var copySubtitleLoc = Path.GetDirectoryName(copyLoc) + "\\" + Path.GetFileNameWithoutExtension(copyLoc) + ".srt";
                             if (File.Exists(copySubtitleLoc))
@@ -705,7 +696,7 @@ namespace VLC_Streamer_Configuration.Models
                                 VlcInstanceCount--;
                                 return new Result("", "This movie is currently being converted");
                             }
-                            File.Copy(fileBaseWithoutEncoding, copySubtitleLoc);
+                            File.Copy(sourceSubtitleFile, copySubtitleLoc);
                         }
                         if (File.Exists(copyLoc))
                         {
@@ -738,10 +729,10 @@ namespace VLC_Streamer_Configuration.Models
                         movieName = Path.GetFileName(movieName);
                     }
                 }
-                string movieDir2;
+                string outputFolder;
                 string newMovieName;
                 string postfix;
-                if (!CreateMovieFolder(movieName, out movieDir2, out newMovieName, out postfix))
+                if (!CreateMovieFolder(movieName, out outputFolder, out newMovieName, out postfix))
                 {
                     VlcInstanceCount--;
                     AddCurrentSessionMovie(movieDir, Path.GetExtension(file), "", createParams, "not processed");
@@ -755,19 +746,19 @@ namespace VLC_Streamer_Configuration.Models
                 //Add name to params if not already present
                 try
                 {
-                    var movieName2 = Path.GetFileName(movieDir2);
+                    var nameParam = Path.GetFileName(outputFolder);
                     if (Path.GetExtension(file).ToLower() == ".mpeg")
                     {
                         if (Path.GetDirectoryName(file).ToLower().EndsWith(".eyetv"))
                         {
                             if (Path.GetDirectoryName(file).ToLower().Length > ".eyetv".Length)
                             {
-                                movieName2 = Path.GetFileName(Path.GetDirectoryName(file).ToLower());
-                                movieName2 = movieName2.Substring(0, movieName2.Length - ".eyetv".Length);
+                                nameParam = Path.GetFileName(Path.GetDirectoryName(file).ToLower());
+                                nameParam = nameParam.Substring(0, nameParam.Length - ".eyetv".Length);
                             }
                         }
                     }
-                    createParams.Add("name", movieName2);
+                    createParams.Add("name", nameParam);
                 }
                 catch { }
 
@@ -843,7 +834,7 @@ namespace VLC_Streamer_Configuration.Models
                         }
                         else
                         {
-                            sout = sout.Replace("##dest##", movieDir2);
+                            sout = sout.Replace("##dest##", outputFolder);
                         }
                         startInfo.Arguments += " " + sout;
                     }
@@ -852,18 +843,18 @@ namespace VLC_Streamer_Configuration.Models
                 {
                     startInfo.Arguments += @" --sout-avcodec-strict=-2";
                 }
-                var logLoc = movieDir2 + "\\errLog_" + movieName + ".txt";
+                var logLoc = outputFolder + "\\errLog_" + movieName + ".txt";
                 startInfo.Arguments += @" -vvv --extraintf=logger --file-logging --logfile=""" + logLoc + @"""";
                 if (test)
                 {
                     return new Result(CreateCmd(startInfo.Arguments, true), "");
                 }
 
-                Process pr;
+                Process vlcProcess;
                 try
                 {
                     LogHelper.LogMessage("Creating conversion process");
-                    pr = new Process
+                    vlcProcess = new Process
                     {
                         StartInfo =
                     {
@@ -872,7 +863,7 @@ namespace VLC_Streamer_Configuration.Models
                         WindowStyle = ProcessWindowStyle.Hidden
                     }
                     };
-                    pr.Start();
+                    vlcProcess.Start();
                     LogHelper.LogMessage("Started conversion process");
                 }
                 catch
@@ -882,8 +873,8 @@ namespace VLC_Streamer_Configuration.Models
                 }
                 try
                 {
-                    pr.EnableRaisingEvents = true;
-                    pr.Exited += VLCExited;
+                    vlcProcess.EnableRaisingEvents = true;
+                    vlcProcess.Exited += VLCExited;
                 }
                 catch (Exception ex)
                 {
@@ -894,7 +885,7 @@ namespace VLC_Streamer_Configuration.Models
                 LogHelper.LogMessage("Sleep turned off");
                 var checkStatusThread = new Thread(() =>
                 {
-                    CheckMovieStatus(movieDir2, createParams["serverid"], movieDir2.Substring(movieDir2.LastIndexOf("\\", StringComparison.Ordinal) + 1), Path.GetExtension(fileName).Replace(".", ""));   //check whether the movie is finished correctly after 60 seconds
+                    CheckMovieStatus(outputFolder, createParams["serverid"], outputFolder.Substring(outputFolder.LastIndexOf("\\", StringComparison.Ordinal) + 1), Path.GetExtension(fileName).Replace(".", ""));   //check whether the movie is finished correctly after 60 seconds
                 });
 
                 var discoveryMovieName = movieDir;
@@ -905,38 +896,36 @@ namespace VLC_Streamer_Configuration.Models
                 }
 
                 LogHelper.LogMessage("Deserializing params to write processid");
-                createParams["processid"] = pr.Id.ToString();
+                createParams["processid"] = vlcProcess.Id.ToString();
                 var json = JsonConvert.SerializeObject(createParams);
-                using (var writetext = new StreamWriter(movieDir2 + "\\params.txt"))
+                using (var writetext = new StreamWriter(outputFolder + "\\params.txt"))
                 {
                     writetext.Write(json);
                 }
                 try
                 {
-                    pr.PriorityClass = ProcessPriorityClass.BelowNormal;
+                    vlcProcess.PriorityClass = ProcessPriorityClass.BelowNormal;
                 }
                 catch { }
                 LogHelper.LogMessage("Adding session movie");
-                AddCurrentSessionMovie(discoveryMovieName, Path.GetExtension(file), movieDir2, createParams, "processing", pr, fileToDelete, false, file);
+                AddCurrentSessionMovie(discoveryMovieName, Path.GetExtension(file), outputFolder, createParams, "processing", vlcProcess, fileToDelete, false, file);
                 LogHelper.LogMessage("Movie added");
-                ExtractMovieInfo(file, movieDir2 + "\\params.txt");
+                ExtractMovieInfo(file, outputFolder + "\\params.txt");
                 LogHelper.LogMessage("Movie info extracted");
 
-                MovieVLCProcessDictionary.Instance.ProcessList.Add(new MovieVLCProcessEntry { MovieID = createParams["serverid"], VLCProcessID = pr.Id });
+                MovieVLCProcessDictionary.Instance.ProcessList.Add(new MovieVLCProcessEntry { MovieID = createParams["serverid"], VLCProcessID = vlcProcess.Id });
 
                 LogHelper.LogMessage("Process added to list");
-                WriteCmdFile(movieDir2, startInfo.Arguments);
+                WriteCmdFile(outputFolder, startInfo.Arguments);
 
-                var createMethodEndTime = DateTime.Now;
-                var createMethodEndTimeTicks = createMethodEndTime.Ticks;
-                var responseTime = (createMethodEndTimeTicks - createMethodStartTimeTicks) * 1000 / 10000000;
+                var responseTime = (DateTime.Now.Ticks - createMethodStartTimeTicks) / TimeSpan.TicksPerMillisecond;
                 LogHelper.LogMessage("Movie added in " + responseTime + "ms.");
 
                 try
                 {
                     AnalyticsQueueDictionary[new MovieAnalyticsRecord
                     {
-                        MoviePath = movieDir2,
+                        MoviePath = outputFolder,
                         FileType = Path.GetExtension(fileName) ?? ""
                     }] = new AnalyticsCountRecord();
 
@@ -971,13 +960,13 @@ namespace VLC_Streamer_Configuration.Models
             {
                 try
                 {
-                    var ret = MovieUtils.DeserializeParams(paramsTxtPath);
-                    if (GetMovieInfoInternal(movieFile, ret["serverid"].ToString(), out var result, out var movieInfo))
+                    var movieParams = MovieUtils.DeserializeParams(paramsTxtPath);
+                    if (GetMovieInfoInternal(movieFile, movieParams["serverid"].ToString(), out _, out var movieInfo))
                     {
-                        ret["movieinfo"] = movieInfo;
+                        movieParams["movieinfo"] = movieInfo;
                         using (var writetext = new StreamWriter(paramsTxtPath))
                         {
-                            var newJson = JsonConvert.SerializeObject(ret);
+                            var newJson = JsonConvert.SerializeObject(movieParams);
                             writetext.Write(newJson);
                         }
                     }
@@ -1047,18 +1036,18 @@ namespace VLC_Streamer_Configuration.Models
                 MarkAnalyticsEntry(movieName, "Create/Succeed/" + FileType);
                 return;
             }
-            string moviem3u82;
+            string playlistPath;
             if (File.Exists(MoviePath + "\\stream.m3u8.tmp"))
             {
-                moviem3u82 = MoviePath + "\\stream.m3u8.tmp";
+                playlistPath = MoviePath + "\\stream.m3u8.tmp";
             }
             else
             {
-                moviem3u82 = MoviePath + "\\stream.m3u8";
+                playlistPath = MoviePath + "\\stream.m3u8";
             }
             try
             {
-                var sr = new StreamReader(moviem3u82);
+                var sr = new StreamReader(playlistPath);
                 var data = sr.ReadToEnd();
                 sr.Close();
                 if (new Regex("stream-").Matches(data).Count > 0)
@@ -1075,19 +1064,19 @@ namespace VLC_Streamer_Configuration.Models
 
         public static string CreateCmd(string arguments, bool test)
         {
-            var fullExecutable = "\"";
+            var commandLine = "\"";
             if (!test)
             {
-                fullExecutable += VLCService.GetVLCPath();
+                commandLine += VLCService.GetVLCPath();
             }
             else
             {
-                fullExecutable += "VLC";
+                commandLine += "VLC";
             }
-            fullExecutable += "\" ";
+            commandLine += "\" ";
             arguments = arguments.Replace(" --dummy-quiet", "");
-            fullExecutable += arguments;
-            return fullExecutable;
+            commandLine += arguments;
+            return commandLine;
         }
 
         static void WriteCmdFile(string movieDir, string arguments)
@@ -1115,13 +1104,13 @@ namespace VLC_Streamer_Configuration.Models
         void VLCExited(object sender, EventArgs e)
         {
             var proc = sender as Process;
-            var entry = MovieList.Where(x => x.VLCProcess == proc || (x.VLCProcess == null && x.processID != 0 && x.processID == proc.Id));
+            var exitedMovies = MovieList.Where(x => x.VLCProcess == proc || (x.VLCProcess == null && x.processID != 0 && x.processID == proc.Id));
             LogHelper.LogMessage("Conversion process exited");
             try
             {
-                if (entry.Any())
+                if (exitedMovies.Any())
                 {
-                    var exitedMovie = entry.First();
+                    var exitedMovie = exitedMovies.First();
                     MainWindow.Instance.Dispatcher.BeginInvoke
                                  ((Action)(() =>
                                  {
@@ -1158,9 +1147,9 @@ namespace VLC_Streamer_Configuration.Models
         private static void KillConversionProcess(string movieId)
         {
             LogHelper.LogMessage("Killing conversion process for movie ID:" + movieId);
-            var entry = MovieVLCProcessDictionary.Instance.ProcessList.Where(p => p.MovieID == movieId).ToList();
-            LogHelper.LogMessage("Found movie processes: " + entry.Count);
-            if (!entry.Any())
+            var movieProcesses = MovieVLCProcessDictionary.Instance.ProcessList.Where(p => p.MovieID == movieId).ToList();
+            LogHelper.LogMessage("Found movie processes: " + movieProcesses.Count);
+            if (!movieProcesses.Any())
             {
                 try
                 {
@@ -1174,9 +1163,9 @@ namespace VLC_Streamer_Configuration.Models
                                                  .FirstOrDefault().ToString());
 
                         LogHelper.LogMessage("Killing VLC process");
-                        var processProper = Process.GetProcessById(pid);
-                        processProper.Kill();
-                        processProper.WaitForExit();
+                        var vlcProcess = Process.GetProcessById(pid);
+                        vlcProcess.Kill();
+                        vlcProcess.WaitForExit();
                     }
                 }
                 catch (Exception ex)
@@ -1186,14 +1175,14 @@ namespace VLC_Streamer_Configuration.Models
                 LogHelper.LogMessage("Didn't find a VLC process");
                 return;
             }
-            foreach (var movieProcess in entry)
+            foreach (var movieProcess in movieProcesses)
             {
                 try
                 {
                     LogHelper.LogMessage("Killing VLC process");
-                    var processObj = Process.GetProcessById(movieProcess.VLCProcessID);
-                    processObj.Kill();
-                    processObj.WaitForExit();
+                    var vlcProcess = Process.GetProcessById(movieProcess.VLCProcessID);
+                    vlcProcess.Kill();
+                    vlcProcess.WaitForExit();
                 }
                 catch (Exception ex)
                 {
@@ -1206,13 +1195,13 @@ namespace VLC_Streamer_Configuration.Models
 
         public static void KillConversionProcess(int processID)
         {
-            var entry = MovieVLCProcessDictionary.Instance.ProcessList.Where(p => p.VLCProcessID == processID);
-            if (!entry.Any())
+            var movieProcesses = MovieVLCProcessDictionary.Instance.ProcessList.Where(p => p.VLCProcessID == processID);
+            if (!movieProcesses.Any())
             {
                 LogHelper.LogMessage("Didn't find a VLC process");
                 return;
             }
-            foreach (var movieProcess in entry)
+            foreach (var movieProcess in movieProcesses)
             {
                 try
                 {
@@ -1343,12 +1332,12 @@ namespace VLC_Streamer_Configuration.Models
             {
                 try
                 {
-                    System.IO.File.WriteAllText(Path.GetDirectoryName(movieEntry.FileToDelete) + "\\" + Guid.NewGuid().ToString() + ".txt", movieEntry.FileToDelete, Encoding.UTF8);
+                    File.WriteAllText(Path.GetDirectoryName(movieEntry.FileToDelete) + "\\" + Guid.NewGuid().ToString() + ".txt", movieEntry.FileToDelete, Encoding.UTF8);
                 } catch {}
             }           
-            Hobbyist_Core.LogHelper.LogMessage("Deleting movie cache entry");
+            LogHelper.LogMessage("Deleting movie cache entry");
             DeleteMovieCache(movieEntry);
-            Hobbyist_Core.LogHelper.LogMessage("Movie cache entry deleted");
+            LogHelper.LogMessage("Movie cache entry deleted");
             if (!string.IsNullOrEmpty(movieEntry.QueueParamsFileName))
             {
                 LogHelper.LogMessage("Deleting movie from queue");
@@ -1484,7 +1473,7 @@ namespace VLC_Streamer_Configuration.Models
             {
                 try
                 {
-                    file = BrowseHandler.ResolveDirectoryName(origFile, out var dirError, out var longError);
+                    file = BrowseHandler.ResolveDirectoryName(origFile, out _, out _);
                 }
                 catch (AccessViolationException)
                 {
@@ -1501,18 +1490,17 @@ namespace VLC_Streamer_Configuration.Models
             var movieId = origFile;
             if (GetMovieInfoInternal(origFile, movieId, out error, out result))
             {
-                var item = result;
                 var originalFile = fileCollection.Single().Value;
 
                 //enhance with conversion progress, if present
-                if (!item.ContainsKey("convertedPercent"))
+                if (!result.ContainsKey("convertedPercent"))
                 {
                     if (Instance.MovieList.Any(x => x.File == originalFile))
                     {
                         var movie = Instance.MovieList.First(x => x.File == originalFile);
                         if (!string.IsNullOrEmpty(movie.FormattedProgress))
                         {
-                            item["convertedPercent"] = movie.FormattedProgress;
+                            result["convertedPercent"] = movie.FormattedProgress;
                         }
                     }
                 }
@@ -1544,12 +1532,12 @@ namespace VLC_Streamer_Configuration.Models
             }
             var outputFile = Path.GetTempFileName();
             var readingOutput = false;
-            Process pr = null;
+            Process vlcProcess = null;
             if (!InfoConversionActiveDictionary.ContainsKey(movieFile) || !InfoConversionActiveDictionary[movieFile])
             {
                 InfoConversionActiveDictionary[movieFile] = true;
                 readingOutput = true;
-                pr = new Process
+                vlcProcess = new Process
                 {
                     StartInfo =
                 {
@@ -1558,11 +1546,11 @@ namespace VLC_Streamer_Configuration.Models
                     WindowStyle = ProcessWindowStyle.Hidden
                 }
                 };
-                pr.Start();
+                vlcProcess.Start();
                 MovieVLCProcessDictionary.Instance.ProcessList.Add(new MovieVLCProcessEntry
                 {
                     MovieID = movieId,
-                    VLCProcessID = pr.Id
+                    VLCProcessID = vlcProcess.Id
                 });
             }
             var possibleExistingFile = "";
@@ -1609,7 +1597,7 @@ namespace VLC_Streamer_Configuration.Models
                                     {
                                         try
                                         {
-                                            pr.Kill();
+                                            vlcProcess.Kill();
                                         }
                                         catch { }
                                         try
@@ -1642,7 +1630,7 @@ namespace VLC_Streamer_Configuration.Models
                             {
                                 try
                                 {
-                                    pr.Kill();
+                                    vlcProcess.Kill();
                                 }
                                 catch { }
                                 try
@@ -1672,7 +1660,7 @@ namespace VLC_Streamer_Configuration.Models
                 Thread.Sleep(60 * 1000);
                 try
                 {
-                    pr.Kill();
+                    vlcProcess.Kill();
                 }
                 catch (Exception)
                 {
@@ -1692,24 +1680,24 @@ namespace VLC_Streamer_Configuration.Models
 
         public static Dictionary<string, object> DictionaryFromOutputArray(string[] outputLines)
         {
-            var lastCount = 0;
+            var lastIndent = 0;
             var entryList = new List<Dictionary<string, object>>();
             var retVal = new Dictionary<string, object>();
             entryList.Add(retVal);
             foreach (var line in outputLines)
             {
-                if (line.StartsWith("--"))  //Unlike the normal lua dump command, LUAintf always starts and stops the logger.  Don't include any lines from it
+                if (line.StartsWith("--"))  //Unlike the normal lua dump command, luaintf always starts and stops the logger.  Don't include any lines from it
                     continue;
                 if (!line.StartsWith("lua: "))
                     continue;
                 var paramValue = line.Substring("lua: ".Length);
                 var trimmedLine = paramValue.Trim();
-                var lineCount = paramValue.Length - trimmedLine.Length;
-                if (lineCount > lastCount)
+                var indent = paramValue.Length - trimmedLine.Length;
+                if (indent > lastIndent)
                 {
-                    lastCount = lineCount;
+                    lastIndent = indent;
                 }
-                else if (lineCount < lastCount && entryList.Count > 1)
+                else if (indent < lastIndent && entryList.Count > 1)
                 {
                     entryList.RemoveAt(entryList.Count - 1);
                 }
@@ -1720,16 +1708,16 @@ namespace VLC_Streamer_Configuration.Models
                 {
                     value = parameters[1].Trim();
                 }
-                var lastAdd = entryList[entryList.Count - 1];
+                var currentEntry = entryList[entryList.Count - 1];
                 if (!string.IsNullOrEmpty(value))
                 {
-                    lastAdd[key] = value;
+                    currentEntry[key] = value;
                 }
                 else if (key.StartsWith("Stream"))
                 {
                     var newDict = new Dictionary<string, object>();
                     entryList.Add(newDict);
-                    lastAdd[key] = newDict;
+                    currentEntry[key] = newDict;
                 }
             }
             foreach (var key in retVal.Keys.ToList())
@@ -1778,7 +1766,7 @@ namespace VLC_Streamer_Configuration.Models
                 return new Result("", "value not specified");
             }
             var serializer = MovieUtils.CreateJSONSerializer();
-            var reader = new JsonTextReader(new System.IO.StringReader(value));
+            var reader = new JsonTextReader(new StringReader(value));
             var modifyDict = serializer.Deserialize<Dictionary<string, object>>(reader);
             value = getValue(createParams, "id");
             if (value.Length == 0)
@@ -1818,9 +1806,9 @@ namespace VLC_Streamer_Configuration.Models
             return new Result("", "movie not found");
         }
 
-        public static string getValue(Dictionary<string, string> createParams, string value)
+        public static string getValue(Dictionary<string, string> createParams, string key)
         {
-            var urlParams = createParams.Where(p => p.Key == value);
+            var urlParams = createParams.Where(p => p.Key == key);
             if (!urlParams.Any())
             {
                 return "";
@@ -1856,8 +1844,8 @@ namespace VLC_Streamer_Configuration.Models
             var subEncoding = ApplicationSettings.DefaultSubEncoding;
             var subLanguage = ApplicationSettings.DefaultSubLanguage;
             var audioLanguage = ApplicationSettings.DefaultSubLanguage;
-            var defaultSpeedAdjustmentOn = ApplicationSettings.DefaultSpeedAdjustmentOn;
-            var defaultSpeedAdjustment = ApplicationSettings.DefaultSpeedAdjustment;
+            var speedAdjustmentOn = ApplicationSettings.DefaultSpeedAdjustmentOn;
+            var speedAdjustment = ApplicationSettings.DefaultSpeedAdjustment;
             if (usingHelperSettings == 1)
             {
                 ConfigService.ReadCurrentConfig();
@@ -1873,8 +1861,8 @@ namespace VLC_Streamer_Configuration.Models
                 subEncoding = ApplicationSettings.Instance.SubtitleEncoding;
                 subLanguage = ApplicationSettings.Instance.SubtitleLanguage;
                 audioLanguage = ApplicationSettings.Instance.AudioLanguage;
-                defaultSpeedAdjustmentOn = ApplicationSettings.Instance.SpeedAdjustmentOn;
-                defaultSpeedAdjustment = ApplicationSettings.Instance.SpeedAdjustment;
+                speedAdjustmentOn = ApplicationSettings.Instance.SpeedAdjustmentOn;
+                speedAdjustment = ApplicationSettings.Instance.SpeedAdjustment;
             }
 
             val = getValue(createParams, "ab");
@@ -1936,16 +1924,16 @@ namespace VLC_Streamer_Configuration.Models
             {
                 subEncoding = val;
             }
-            var query = CustomSoutTemplate(
+            var sout = CustomSoutTemplate(
                             disableSubtitles,
                             aacAudio,
                             framerate,
                             deinterlace);
-            query = query.Replace("###keyint###", keyframe);
-            query = query.Replace("###width###", width);
-            query = query.Replace("###vb###", videoBitrate);
-            query = query.Replace("###ab###", audioBitrate);
-            query = query.Replace("width=0", "");
+            sout = sout.Replace("###keyint###", keyframe);
+            sout = sout.Replace("###width###", width);
+            sout = sout.Replace("###vb###", videoBitrate);
+            sout = sout.Replace("###ab###", audioBitrate);
+            sout = sout.Replace("width=0", "");
             var date = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss zzz");
             var index = date.LastIndexOf(":");
             date = date.Substring(0, index) + date.Substring(index + 1);
@@ -1955,15 +1943,14 @@ namespace VLC_Streamer_Configuration.Models
             {
                 seglen = int.Parse(val);
             }
-            Dictionary<string, string> dict;
-            dict = new Dictionary<string, string> {
+            var dict = new Dictionary<string, string> {
 			{ "command", "create2" },
 			{ "date", date },
 			{ "width", width },
 			{ "seglen", seglen.ToString() },
 			{ "type", "file" },
 			{ "keyframe", keyframe },
-			{ "sout", query }
+			{ "sout", sout }
                 };
             if (!disableSubtitles)
             {
@@ -1985,17 +1972,17 @@ namespace VLC_Streamer_Configuration.Models
             val = getValue(createParams, "adjustspeed");
             if (val.Length > 0)
             {
-                defaultSpeedAdjustmentOn = val == "1";
+                speedAdjustmentOn = val == "1";
             }
             val = getValue(createParams, "adjustspeedrate");
             try
             {
-                defaultSpeedAdjustment = float.Parse(val, CultureInfo.InvariantCulture);
+                speedAdjustment = float.Parse(val, CultureInfo.InvariantCulture);
             }
             catch { }
-            if (defaultSpeedAdjustmentOn && defaultSpeedAdjustment != 1f)
+            if (speedAdjustmentOn && speedAdjustment != 1f)
             {
-                dict.Add("--rate", string.Format(CultureInfo.GetCultureInfo("en-US"), "{0:0.00}", defaultSpeedAdjustment));
+                dict.Add("--rate", string.Format(CultureInfo.GetCultureInfo("en-US"), "{0:0.00}", speedAdjustment));
                 dict.Add("--no-audio-time-stretch", "");
             }
             foreach (var param in dict)
