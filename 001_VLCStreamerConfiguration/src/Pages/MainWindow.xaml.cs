@@ -141,7 +141,6 @@ namespace VLC_Streamer_Configuration.Pages
                 versionLabel.Text = "Version " + VersionHelper.VersionStr;
                 // The build time shown is the last-write time of the running executable.
                 versionLabel.Text += ". Built on " + File.GetLastWriteTime(ApplicationSettings.GetApplicationExePath()).ToString();
-                string[] args = Environment.GetCommandLineArgs();
                 // Stop here. HandleCorruptedSettings starts a new process and shuts this one down,
                 // so nothing below should run.
                 if (ApplicationSettings.Instance.SettingsCorrupted)
@@ -298,42 +297,42 @@ namespace VLC_Streamer_Configuration.Pages
             if (FolderService.IsValidFolder(ApplicationSettings.Instance.WorkingFolder, out problemType))
                 return true;
 
-            string fullMessage;
+            string reason;
             if (problemType == InvalidWorkingFolderType.network)
             {
-                fullMessage = " because it is a network folder.";
+                reason = " because it is a network folder.";
             }
             else if (problemType == InvalidWorkingFolderType.access_denied)
             {
-                fullMessage = " because you don't have rights to access this folder.";
-                fullMessage += " The full path of the working folder is: " + ApplicationSettings.Instance.WorkingFolder;
+                reason = " because you don't have rights to access this folder.";
+                reason += " The full path of the working folder is: " + ApplicationSettings.Instance.WorkingFolder;
             }
             else
             {
-                fullMessage = "because it has a ";
+                reason = "because it has a ";
                 switch (problemType)
                 {
                     case InvalidWorkingFolderType.left_parenthesis:
-                        fullMessage += "{";
+                        reason += "{";
                         break;
                     case InvalidWorkingFolderType.right_parenthesis:
-                        fullMessage += "}";
+                        reason += "}";
                         break;
                     case InvalidWorkingFolderType.apostroph:
-                        fullMessage += "'";
+                        reason += "'";
                         break;
                     case InvalidWorkingFolderType.comma:
-                        fullMessage += ",";
+                        reason += ",";
                         break;
                 }
-                fullMessage += " character in the path.\n\n";
-                fullMessage += "The full path of the working folder is: " + ApplicationSettings.Instance.WorkingFolder;
+                reason += " character in the path.\n\n";
+                reason += "The full path of the working folder is: " + ApplicationSettings.Instance.WorkingFolder;
             }
             labelInvalidWorkingFolder.Visibility = Visibility.Visible;
             labelWorkingFolder.Visibility = Visibility.Collapsed;
 
             MetroMessageBoxDispatcher.Instance.Show(
-                "VLC Streamer can't convert movies to the normal default location " + fullMessage +
+                "VLC Streamer can't convert movies to the normal default location " + reason +
                 ". Please select a custom working folder.", "VLC Streamer", MessageBoxType.OK, this);
 
             ChangeWorkingFolder();
@@ -428,9 +427,9 @@ namespace VLC_Streamer_Configuration.Pages
                 {
                     foreach (ManagementObject queryObj in results)
                     {
-                        ulong pt = (ulong) (queryObj["PercentProcessorTime"]);
+                        ulong percentProcessorTime = (ulong) (queryObj["PercentProcessorTime"]);
                         queryObj.Dispose();
-                        return pt;
+                        return percentProcessorTime;
                     }
                 }
             }
@@ -515,7 +514,7 @@ namespace VLC_Streamer_Configuration.Pages
                         {
                             LogHelper.LogMessage("CPU Usage < 30% and # of active processes less or equal than maximum: " +
                                                  AppConfig.MaxVlcProcesses);
-                            var found = false;
+                            var interrupted = false;
                             for (int i = 0; i < 300; i++)
                             {
                                 Thread.Sleep(1000);
@@ -529,18 +528,18 @@ namespace VLC_Streamer_Configuration.Pages
                                 }
                                 if (MainWindowModel.VlcInstanceCount < AppConfig.MaxVlcProcesses)
                                 {
-                                    found = true;
+                                    interrupted = true;
                                     break;
                                 }
                                 if (cpuVal > 30)
                                 {
-                                    found = true;
+                                    interrupted = true;
                                     break;
                                 }
 
                             }
 
-                            if (!found)
+                            if (!interrupted)
                             {
                                 LogHelper.LogMessage("CPU Usage < 30% and # of active processes less or equal than maximum: " +
                                                      AppConfig.MaxVlcProcesses + " for 5 minutes. Decrementing # of active VLC processes.");
@@ -713,7 +712,7 @@ namespace VLC_Streamer_Configuration.Pages
             _dataContext.Model.OnPropertyChanged("AddMoviesFolder");
             _dataContext.Model.OnPropertyChanged("AddMoviesEnabled");
             _dataContext.Model.OnPropertyChanged("WorkingFolder");
-            checkBoxDefaultWorkingFolder.IsChecked = !ApplicationSettings.Instance.DefaultWorkingFolder;
+            checkBoxCustomWorkingFolder.IsChecked = !ApplicationSettings.Instance.DefaultWorkingFolder;
             autoAddButton.Visibility = autoAddCheckbox.IsChecked == true
                                            ? Visibility.Visible
                                            : Visibility.Hidden;
@@ -767,14 +766,14 @@ namespace VLC_Streamer_Configuration.Pages
             }
 
             // The checkbox means "use custom", which is the inverse of DefaultWorkingFolder.
-            ApplicationSettings.Instance.DefaultWorkingFolder = !(bool) checkBoxDefaultWorkingFolder.IsChecked;
+            ApplicationSettings.Instance.DefaultWorkingFolder = !(bool) checkBoxCustomWorkingFolder.IsChecked;
         }
 
         private void NetworkPortButtonClick(object sender, RoutedEventArgs e)
         {
-            Window network = new NetworkPortDialog();
-            network.Owner = this;
-            network.ShowDialog();
+            Window networkPortDialog = new NetworkPortDialog();
+            networkPortDialog.Owner = this;
+            networkPortDialog.ShowDialog();
             // The dialog may have changed the port, so the custom-port checkbox is re-synced on
             // the next load.
             _networkPortCheckboxRefresh = true;
@@ -860,11 +859,11 @@ namespace VLC_Streamer_Configuration.Pages
 
         #region  settings events
 
-        private void ButtonClick(object sender, RoutedEventArgs e)
+        private void PasswordButtonClick(object sender, RoutedEventArgs e)
         {
-            Window pswd = new PasswordDialog();
-            pswd.Owner = this;
-            pswd.ShowDialog();
+            Window passwordDialog = new PasswordDialog();
+            passwordDialog.Owner = this;
+            passwordDialog.ShowDialog();
             LoadSettings();
         }
 
@@ -919,7 +918,7 @@ namespace VLC_Streamer_Configuration.Pages
                 MetroMessageBoxDispatcher.Instance.Show(
                     "A bug report window will now open that will let you send your application log to our bug-tracking server.",
                     VersionHelper.AppName, MessageBoxType.OK, this);
-                var str = "";
+                var logText = "";
                 try
                 {
                     // get the logfile, grab 100 lines of it, send it to the crash report
@@ -932,16 +931,16 @@ namespace VLC_Streamer_Configuration.Pages
                     }
                     foreach (string currentLine in lines)
                     {
-                        if (str.Length > 0)
-                            str += Environment.NewLine;
-                        str += currentLine;
+                        if (logText.Length > 0)
+                            logText += Environment.NewLine;
+                        logText += currentLine;
                     }
                 }
                 catch
                 {
                     // ignored
                 }
-                Handler.LogText = str;
+                Handler.LogText = logText;
                 // Opens the NBug report window with the collected log, raising a synthetic
                 // exception that is marked non-terminating.
                 Handler.UnhandledException(sender, new UnhandledExceptionEventArgs(new Exception("UserGeneratedException"), false));
@@ -1002,7 +1001,7 @@ namespace VLC_Streamer_Configuration.Pages
         }
 
         #region Working Directory
-        private void CheckBoxDefaultWorkingFolderClick(object sender, RoutedEventArgs e)
+        private void CheckBoxCustomWorkingFolderClick(object sender, RoutedEventArgs e)
         {
             // SaveSettings writes DefaultWorkingFolder from this checkbox. The check below only
             // runs when switching back to the default folder.
@@ -1014,7 +1013,7 @@ namespace VLC_Streamer_Configuration.Pages
                 {
                     // The default folder is unusable, so the box is re-ticked and the user must
                     // pick a custom folder instead.
-                    checkBoxDefaultWorkingFolder.IsChecked = true;
+                    checkBoxCustomWorkingFolder.IsChecked = true;
                     string message;
                     if (problemType == InvalidWorkingFolderType.network)
                     {
@@ -1404,8 +1403,7 @@ namespace VLC_Streamer_Configuration.Pages
                     return;
                 }
                 QueueService.PauseQueueChecks();
-                var dvdFolderName = folderBrowserDialog.SelectedPath;
-                AddMovie("dvdsimple:///" + dvdFolderName.Replace("\\", "/"), false);
+                AddMovie("dvdsimple:///" + dvdFolder.Replace("\\", "/"), false);
                 QueueService.StartThread();
             }
         }
@@ -1443,18 +1441,18 @@ namespace VLC_Streamer_Configuration.Pages
         public void AddMovie(string fileName, bool addToQueue = false)
         {
             ConversionQualityValue quality = ConversionQualityService.Value;
-            string ab = quality.AudioQuality.Bitrate.ToString();
-            string vb = quality.VideoQuality.Bitrate.ToString();
+            string audioBitrate = quality.AudioQuality.Bitrate.ToString();
+            string videoBitrate = quality.VideoQuality.Bitrate.ToString();
             string keyframe = quality.VideoQuality.Keyframe.ToString();
             string width = quality.VideoQuality.Width.ToString();
             // Fills the placeholders in the template. A width of 0 means original size, so the
             // "width=0," fragment is removed and VLC keeps the source width.
-            string sout = MainWindowModel.SoutTemplate.Replace("###keyint###", keyframe).Replace("###width###", width).Replace("###vb###", vb).Replace("###ab###", ab).Replace("width=0,", "");
+            string sout = MainWindowModel.SoutTemplate.Replace("###keyint###", keyframe).Replace("###width###", width).Replace("###vb###", videoBitrate).Replace("###ab###", audioBitrate).Replace("width=0,", "");
             string date = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss zzz");
             // zzz is the last field, so the last colon is the one inside the UTC offset. Removing
             // it turns "+02:00" into "+0200".
-            var endOfHoursMinutesString = date.LastIndexOf(":");
-            date = date.Substring(0, endOfHoursMinutesString) + date.Substring(endOfHoursMinutesString + 1);
+            var offsetColonIndex = date.LastIndexOf(":");
+            date = date.Substring(0, offsetColonIndex) + date.Substring(offsetColonIndex + 1);
 
             // if this is an iso file, we need to add the extra bit to get VLC to read it
             if (Path.GetExtension(fileName) == ".iso")
@@ -1611,9 +1609,9 @@ namespace VLC_Streamer_Configuration.Pages
 
         private void Button_Click_1(object sender, RoutedEventArgs e)
         {
-            Window advanced = new AdvancedSettings();
-            advanced.Owner = this;
-            advanced.ShowDialog();
+            Window advancedSettings = new AdvancedSettings();
+            advancedSettings.Owner = this;
+            advancedSettings.ShowDialog();
         }
 
         /// <summary>
@@ -1827,9 +1825,9 @@ namespace VLC_Streamer_Configuration.Pages
                 {
                     while (importThreadRunning)
                     {
-                        DriveInfo[] s = DriveInfo.GetDrives();
+                        DriveInfo[] drives = DriveInfo.GetDrives();
                         bool usbPluggedIn = false;
-                        foreach (DriveInfo driveInfo in s)
+                        foreach (DriveInfo driveInfo in drives)
                         {
                             try
                             {
@@ -1945,10 +1943,10 @@ namespace VLC_Streamer_Configuration.Pages
                 return;
             }
 
-            string oject;
-            var l = JsonConvert.SerializeObject(new Dictionary<string, string> { { "name", renameDialog.NewName } });
+            string response;
+            var valueJson = JsonConvert.SerializeObject(new Dictionary<string, string> { { "name", renameDialog.NewName } });
             CommandService.HandleCommand("?command=modify&id=" + queueElement.serverId + "&value=" +
-                                         Uri.EscapeDataString(l), out oject);
+                                         Uri.EscapeDataString(valueJson), out response);
         }
 
         /// <summary>
@@ -2171,18 +2169,18 @@ namespace VLC_Streamer_Configuration.Pages
         /// </summary>
         private void SelectAddFolder(bool forceDialog)
         {
-            var imports = ApplicationSettings.Instance.AddMoviesFolder;
-            if (!string.IsNullOrEmpty(imports) && !forceDialog)
+            var initialFolder = ApplicationSettings.Instance.AddMoviesFolder;
+            if (!string.IsNullOrEmpty(initialFolder) && !forceDialog)
             {
                 // don't ask if the folder is explicitly stated 
                 return;
             }
-            if (string.IsNullOrEmpty(imports))
+            if (string.IsNullOrEmpty(initialFolder))
             {
-                imports = Environment.GetFolderPath(Environment.SpecialFolder.MyVideos);
+                initialFolder = Environment.GetFolderPath(Environment.SpecialFolder.MyVideos);
             }
             var folderBrowserDialog = new FolderBrowserDialog();
-            folderBrowserDialog.SelectedPath = imports;
+            folderBrowserDialog.SelectedPath = initialFolder;
             folderBrowserDialog.Description = "Choose a folder to monitor:";
             System.Windows.Forms.DialogResult result = folderBrowserDialog.ShowDialog();
             if (result != System.Windows.Forms.DialogResult.OK)
@@ -2227,10 +2225,10 @@ namespace VLC_Streamer_Configuration.Pages
         private void showFileGetterWarning()
         {
             // paint the mainwindow with the same effect as the message box
-            BlurEffect blurInnerEffekt = new BlurEffect();
-            blurInnerEffekt.Radius = 5;
+            BlurEffect blurEffect = new BlurEffect();
+            blurEffect.Radius = 5;
             // Blurred only while the message box is open, then the effect is removed.
-            Effect = blurInnerEffekt;
+            Effect = blurEffect;
             MessageBoxAnswer answer = MetroMessageBoxDispatcher.Instance.Show("File Getter is not a secure application. You should treat it as equivalent to an unsecured network drive.\r\n\r\nYou should only use File Getter in a 'safe' network environment, such as a home network where you trust all the computers connected to the network, and where you trust the firewall in your router.\r\n\r\nFile getter does provide a password, and the ability to limit folders which can be accessed, however these are only intended and designed to prevent casual access - so you should assume that any competent hacker can completely ignore them.\r\n\r\nThis means that you should assume that any computer (including smartphones, tablets, etc) which is connected to the same network as this computer can access all the files which are on this computer - as well as all the files on any drive which this computer can access.", "Security Warning", MessageBoxType.YesNoCancel, this);
             Effect = null;
             if (answer == MessageBoxAnswer.Yes)
