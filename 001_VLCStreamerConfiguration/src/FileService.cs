@@ -126,8 +126,7 @@ namespace VLC_Streamer_Configuration
                     catch
                     {
                     }
-                    var d = new BrowseEntry(letter, drive.Name, FileType.dir, 0);
-                    browseList.Add(d);
+                    browseList.Add(new BrowseEntry(letter, drive.Name, FileType.dir, 0));
                 }
 
                 //show libraries

@@ -55,9 +55,9 @@ namespace VLC_Streamer_Configuration
 
             // This is the shared SlideTransition resource. Its direction must be set before
             // DoTransition runs.
-            var slideTransition2 = Resources["SlideTransition"] as SlideTransition;
-            slideTransition2.Direction = Direction.RightToLeft;
-            _transContainer.Transition = slideTransition2;
+            var slideTransition = Resources["SlideTransition"] as SlideTransition;
+            slideTransition.Direction = Direction.RightToLeft;
+            _transContainer.Transition = slideTransition;
 
             // _currentStep has already been incremented, so 2 means moving from page 1 to page 2.
             if (_currentStep == 2)
@@ -77,8 +77,8 @@ namespace VLC_Streamer_Configuration
             // page 2.
             _currentStep -= 1;
 
-            var slideTransition2 = Resources["SlideTransition"] as SlideTransition;
-            slideTransition2.Direction = Direction.LeftToRight;
+            var slideTransition = Resources["SlideTransition"] as SlideTransition;
+            slideTransition.Direction = Direction.LeftToRight;
 
             if (_currentStep == 2)
             {
