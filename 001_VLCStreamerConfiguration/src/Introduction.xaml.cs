@@ -44,9 +44,9 @@ namespace VLC_Streamer_Configuration
             Close();
         }
 
-        private void DoTransition(string img1, string img2)
+        private void DoTransition(string fromPage, string toPage)
         {
-            _transContainer.ApplyTransition(img1, img2);
+            _transContainer.ApplyTransition(fromPage, toPage);
         }
 
         private void buttonNext_OnClick(object sender, RoutedEventArgs e)
